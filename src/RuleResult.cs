@@ -1,0 +1,20 @@
+using MailKit;
+using MimeKit;
+
+// The outcome of running the mail rules over new mail.
+
+namespace EmailDesk;
+
+// What a run of the rules did, and the work it left to do.
+public sealed class RuleResult
+{
+    /// <summary>
+    /// Counts per action for this run; a run that matched nothing leaves zeros and empty lists.
+    /// </summary>
+    public int Moved, Copied, Deleted;
+    public List<string> FiledTo = new();
+    public List<(MimeMessage Msg, string Actors)>        Forwards  = new();
+    // Has to leave the server from whichever account owns the IMAP connection, so these come
+    // back as queued work rather than being sent in place.
+    public List<(MimeMessage Msg, string Address, bool If365, UniqueId Uid)> Elsewhere = new();
+}

@@ -14,7 +14,7 @@ namespace EmailDesk
         readonly ListBox _files = new() { Height = 60, IntegralHeight = false };
         readonly List<string> _paths = [];
         readonly Button _send = new() { Text = "&Send", AutoSize = true };
-        MimeMessage? _replyTo;
+        MimeMessage? _replyTo, _thread;
         /// <summary>Where the signature sits right now, so it can be swapped when the sending address changes.</summary>
         string _sigBlock = "";
         bool _isReply, _sent;
@@ -24,12 +24,15 @@ namespace EmailDesk
 
         /// <param name="to">The address the composer opens with, for Reply and Forward.</param>
         /// <param name="cc">The addresses Cc opens with, for Reply all.</param>
-        /// <param name="quickText">A canned reply, opened ahead of the signature.</param>
+        /// <param name="quick">A canned reply, opened ahead of the signature.</param>
         public ComposeForm(MainForm main, string from, string to = "", string cc = "", string subject = "", string body = "",
-            MimeMessage? replyTo = null, MimeMessage? forward = null, bool addSignature = true, string bcc = "", string? quickText = null)
+            MimeMessage? inReplyTo = null, MimeMessage? forward = null, bool addSignature = true, string bcc = "", string? quick = null,
+            bool references = false, bool forwardAsAttachment = false)
         {
             _main = main;
-            _replyTo = replyTo;
+            _replyTo = inReplyTo;
+            // The threading headers go on when the caller asks, from the message answered or forwarded.
+            _thread = references ? inReplyTo ?? forward : null;
             Text = (subject.Length > 0 ? subject : "New Message") + " - Email Desk";
             Font = SystemFonts.MessageBoxFont ?? Font; Size = new(820, 660); StartPosition = FormStartPosition.CenterScreen; KeyPreview = true;
 
@@ -37,15 +40,15 @@ namespace EmailDesk
             // When from isn't one of the addresses, the first one is used. With no addresses at
             // all nothing is selected, and BuildMessage then refuses.
             _from.SelectedItem = main.Addresses.Contains(from) ? from : main.Addresses.FirstOrDefault();
-            _isReply = replyTo != null || forward != null;
+            _isReply = inReplyTo != null || forward != null || forwardAsAttachment;
             // SignatureBlock reads _isReply, so it has to be set on the line above first.
             _sigBlock = addSignature ? SignatureBlock(from) : "";
             if (_sigBlock.Length > 0)
                 // On a reply or a forward the signature goes above the quoted text; a new message gets it at the end.
                 body = _isReply ? "\r\n\r\n" + _sigBlock + body : body + "\r\n\r\n" + _sigBlock;
-            if (!string.IsNullOrEmpty(quickText))
+            if (!string.IsNullOrEmpty(quick))
                 // A stock reply right at the top, above the signature and above the quoted text it answers.
-                body = quickText + body;
+                body = quick + body;
             _to.Text = to; _cc.Text = cc; _bcc.Text = bcc; _subject.Text = subject; _body.Text = body;
             // Captured after the signature and quick reply are in, so a body left as it opened
             // isn't counted as unsent work.
@@ -405,10 +408,10 @@ namespace EmailDesk
             // Only on a real send. A saved draft never asks for a read receipt.
             if (sending && _main.Settings.RequestReadReceipt) msg.Headers[HeaderId.DispositionNotificationTo] = from;
             // A replied-to message with no Message-Id gets no threading headers.
-            if (_replyTo != null && !string.IsNullOrEmpty(_replyTo.MessageId))
+            if (_thread != null && !string.IsNullOrEmpty(_thread.MessageId))
             {
                 // The chain is the original's References followed by its own Message-Id.
-                msg.InReplyTo = _replyTo.MessageId; msg.References.AddRange(_replyTo.References); msg.References.Add(_replyTo.MessageId);
+                msg.InReplyTo = _thread.MessageId; msg.References.AddRange(_thread.References); msg.References.Add(_thread.MessageId);
             }
             var body = new BodyBuilder { TextBody = _body.Text };
             // The files are read from disk when the message is built, so they must still exist

@@ -45,7 +45,7 @@ public class MailRule
     // messages on the server as one (the way mail clients' rules work) instead of
     // fetching each.
     private static IEnumerable<string> Words(string s) =>
-        s.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        s.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(w => w.Trim()).Where(w => w.Length > 0);
 
     /// <summary>
     /// Each filled condition becomes one part, and the words within it are joined by Or. For

@@ -173,7 +173,7 @@ public partial class MainForm : Form {
 
         var main = new MenuStrip();
         main.Items.AddRange(new ToolStripItem[] {
-            Menu("&File", Item("&Add an Address...", Keys.None, AddAddressAsync), Item("&Change This Address's Settings...", Keys.None, ChangeAddressAsync), Item("&Remove This Address...", Keys.None, RemoveAddressAsync), Item("&Import from TalkMail...", Keys.None, () => Ui(() => ImportTalkMail(suggested: true))), new ToolStripSeparator(), Item("&Signatures...", Keys.None, () => Ui(() => Signatures())), Item("Sou&nds...", Keys.None, () => Ui(() => {
+            Menu("&File", Item("&Add an Address...", Keys.None, AddAddressAsync), Item("&Change This Address's Settings...", Keys.None, ChangeAddressAsync), Item("&Remove This Address...", Keys.None, RemoveAddressAsync), Item("&Import from TalkMail...", Keys.None, () => Ui(() => ImportTalkMail(asked: true))), new ToolStripSeparator(), Item("&Signatures...", Keys.None, () => Ui(() => Signatures())), Item("Sou&nds...", Keys.None, () => Ui(() => {
                 using var f = new SoundsDialog(_settings);
                 // Cancelling leaves the current pack and settings untouched.
                 if (f.ShowDialog(this) != DialogResult.OK) {
@@ -185,7 +185,7 @@ public partial class MainForm : Form {
                 Sounds.Pack = f.Pack;
                 // An empty pack name means the built-in sounds.
                 Announce(f.Pack.Length == 0 ? "Using the Email Desk sounds." : "Using the " + f.Pack + " sounds.");
-            })), Item("Address &Book...", Keys.Control | Keys.Shift | Keys.B, () => Ui(() => AddressBook())), Item("Bloc&ked Senders...", Keys.None, () => Ui(() => BlockedSendersList())), Item("Message R&ules...", Keys.None, MessageRulesAsync), Item("Check My Rules for &Problems...", Keys.None, () => Ui(() => CheckRules())), Item("&Quick Replies...", Keys.None, () => Ui(() => QuickReplies())), Item("Back Up Email &Desk...", Keys.None, () => Ui(BackUp)), Item("Res&tore from a Backup...", Keys.None, () => Ui(Restore)), Item("&Options...", Keys.None, () => Ui(Options)), Item("Id&entities...", Keys.None, () => Ui(() => ManageIdentities())),
+            })), Item("Address &Book...", Keys.Control | Keys.Shift | Keys.B, () => Ui(() => AddressBook())), Item("Bloc&ked Senders...", Keys.None, () => Ui(() => BlockedSendersList())), Item("Message R&ules...", Keys.None, MessageRulesAsync), Item("Check My Rules for &Problems...", Keys.None, () => Ui(() => CheckRules(quiet: false))), Item("&Quick Replies...", Keys.None, () => Ui(() => QuickReplies())), Item("Back Up Email &Desk...", Keys.None, () => Ui(BackUp)), Item("Res&tore from a Backup...", Keys.None, () => Ui(Restore)), Item("&Options...", Keys.None, () => Ui(Options)), Item("Id&entities...", Keys.None, () => Ui(() => ManageIdentities())),
             Item("&Hide to the Tray", Keys.None, () => Ui(() => HideToTray(true))),
             Item("E&xit", Keys.Alt | Keys.F4, () => Ui(ExitEmailDesk))),
             Menu("&Message",
@@ -306,7 +306,7 @@ public partial class MainForm : Form {
      async Task StartAsync() {
         // TalkMail's settings come over the first time; later runs only bring over the extras
         if (!_settings.TalkMailImported && TalkMailImport.Available) {
-            ImportTalkMail(suggested: false);
+            ImportTalkMail(asked: false);
         } else if (_settings.TalkMailImportLevel < 7 && TalkMailImport.Available) {
             try { _status.Text = TalkMailImport.RunExtras(_settings); }
             catch (Exception ex) { Log.Error(ex, "TalkMail extras"); }

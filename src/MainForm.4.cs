@@ -173,7 +173,7 @@ public partial class MainForm : Form
         {
             // Unlike OpenAsync, this bypasses the prefetch cache and neither marks the message
             // read nor changes the list.
-            var m = await ServiceFor(a).GetAsync(f, l.Uid, peek: true);
+            var m = await ServiceFor(a).GetAsync(f, l.Uid, markRead: false);
             Sounds.Play(Sound.Opened);
             if (IsDrafts(f)) { ComposeForm.FromDraft(this, a, f, l.Uid, m).Show(); return; }
             // _folders holds the current account's folders, so Trash can be recognised only when
@@ -331,7 +331,7 @@ public partial class MainForm : Form
         catch (Exception e) { Log.Error(e, "UnsubscribeAsync"); Problem(Friendly(e)); return; }
 
         var links = System.Text.RegularExpressions.Regex.Matches(m.Headers["List-Unsubscribe"] ?? "", "<([^>]+)>")
-            .Select(x => x.Groups[1].Value.Trim()).ToList();
+            .Cast<System.Text.RegularExpressions.Match>().Select(x => x.Groups[1].Value.Trim()).ToList();
         var web = links.FirstOrDefault(x => x.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                ?? links.FirstOrDefault(x => x.StartsWith("http://", StringComparison.OrdinalIgnoreCase));
         var mail = links.FirstOrDefault(x => x.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase));

@@ -1,4 +1,4 @@
-using MailKit;
+using System.IO.Compression; using MailKit;
 using MimeKit;
 using System.Text.Json;
 using System.Net.Http;
@@ -188,7 +188,7 @@ public partial class MainForm : Form
             int n = await ServiceFor(address).EmptyFolderAsync(trash);
             // The messages are gone for good, so undo entries pointing into this folder could no
             // longer be carried out.
-            _undo.RemoveAll(u => u.Address == address && u.Folder == trash);
+            _undo.RemoveAll(u => u.who == address && u.folder == trash);
             Sounds.Play(Sound.Deleted);
             if (CurrentFolder == trash) await LoadMessagesAsync();
             Announce(n == 0 ? "Deleted Items was already empty."

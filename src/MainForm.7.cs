@@ -1,4 +1,4 @@
-using EmailDesk.Imap;
+using System.IO.Compression; using EmailDesk.Imap;
 using EmailDesk.Widgets;
 using MailKit;
 using MimeKit;
@@ -185,6 +185,8 @@ public partial class MainForm : Form
     internal static string StripSubjectPrefix(string subject) =>
         System.Text.RegularExpressions.Regex.Replace(subject, @"^\s*((re|fwd?|aw|sv)\s*:\s*)+", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim();
 
+    private static string SubjectKey(string subject) => StripSubjectPrefix(subject);
+
     private async Task MarkConversationReadAsync()
     {
         if (CurrentAddress is not { } address || CurrentFolder is not { } folder || Selected is not { } sel) return;
@@ -263,6 +265,8 @@ public partial class MainForm : Form
         await LoadFoldersAsync();
     }
 
+    private Task AddressChosenAsync() => LoadPendingAddressAsync();
+
     /// <summary>Loads the messages of the folder if a change of folder is still waiting.</summary>
     private async Task LoadPendingFolderAsync()
     {
@@ -270,6 +274,8 @@ public partial class MainForm : Form
         _folderPending = false;
         await LoadMessagesAsync();
     }
+
+    private Task FolderChosenAsync() => LoadPendingFolderAsync();
 
     /// <summary>
     /// Runs the action at once and hands back a finished task, so plain actions fit where a Task is
@@ -281,12 +287,16 @@ public partial class MainForm : Form
         return Task.CompletedTask;
     }
 
+    private Task Ui(Action action) => RunNow(action);
+
     internal static ToolStripMenuItem Submenu(string text, params ToolStripItem[] items)
     {
         var m = new ToolStripMenuItem(text);
         m.DropDownItems.AddRange(items);
         return m;
     }
+
+    private new ToolStripMenuItem Menu(string text, params ToolStripItem[] items) => Submenu(text, items);
 
     public class OutboxItem
     {

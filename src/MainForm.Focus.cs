@@ -23,6 +23,9 @@ public partial class MainForm
 {
     // ---- Checking ---------------------------------------------------------
 
+    // Placeholder until the issue 'New mail arriving: the check, POP3, push, rules on new mail, blocked senders, the tray and the hide key' is done
+    private Task CheckNewMailAsync(bool announce, bool userAsked = false) => throw new NotImplementedException();
+
     /// <summary>
     /// One account's share of a mail check: mail from blocked senders goes to
     /// Trash, rules get a look at Inbox mail they haven't seen yet, ignored
@@ -166,7 +169,7 @@ public partial class MainForm
         _calendarTimer.Tick += (_, _) => CheckCalendarReminders();
     }
 
-    private async Task CheckReceiptAsync(MimeMessage m, string folder, string accountAddress)
+    private async Task CheckReceiptAsync(string accountAddress, string folder, MimeMessage m)
     {
         string to = m.Headers[HeaderId.DispositionNotificationTo];
         if (string.IsNullOrWhiteSpace(to) || _settings.ReceiptResponse == ReceiptMode.Never)
@@ -214,18 +217,13 @@ public partial class MainForm
     /// <summary>
     /// Saves the appointment; when it's an organizer's and people are invited,
     /// tells them: a request for a new meeting, an update for an edited one,
-    /// a cancellation for those no longer invited. Non-organizers just get
-    /// theirs saved.
+    /// a cancellation for those no longer invited. True when the request went out.
     /// </summary>
-    private async Task SaveAppointmentAsync(Appointment a,
+    private async Task<bool> SendScheduling(MailAccount? account, Appointment a,
         Appointment? before, IWin32Window? owner = null)
     {
         if (!a.IAmOrganizer || a.Attendees.Count == 0)
-        {
-            Calendar.Save(a);
-            ScreenReader.Speak(this, "Saved.");
-            return;
-        }
+            return false;
 
         // The sequence a change goes out with: attendees' calendars match on it.
         bool changed = before == null || before.Title != a.Title ||
@@ -239,14 +237,13 @@ public partial class MainForm
         Calendar.Save(a);
 
         // An edit with no visible change is saved but sends nothing to attendees.
-        if (!changed) { ScreenReader.Speak(this, "Saved."); return; }
+        if (!changed) return false;
 
-        var account = AccountFor(a.AccountId);
         if (account == null)
         {
             MessageBox.Show(owner, "The meeting is saved, but no invitations went " +
                 "out: there's no email address to send them from.", "Email Desk");
-            return;
+            return false;
         }
 
         // Matched by email, ignoring case. A new meeting has nobody removed.
@@ -264,5 +261,6 @@ public partial class MainForm
                 ? $"Meeting request sent to {a.Attendees.Count} " +
                     $"{(a.Attendees.Count == 1 ? "person" : "people")} and added to your calendar."
                 : "The update was sent to everyone invited.");
+        return sent;
     }
 }

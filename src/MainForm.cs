@@ -77,6 +77,16 @@ public partial class MainForm : Form
         if (_settings.StartInTray) BeginInvoke(new Action(() => HideToTray(false)));
     }
 
+    private void CheckNow() => _ = CheckNewMailAsync(true, true);
+
+    private void NewMessage() => new ComposeForm(this, CurrentAddress ?? "").Show();
+
+    /// <summary>The program's icon; there is no art of its own yet, so the system's application icon.</summary>
+    private Icon AppIcon() => SystemIcons.Application;
+
+    /// <summary>No high-contrast art exists, so the usual icon stands in.</summary>
+    private Icon? HighContrastAppIcon() => null;
+
     /// <summary>Puts Email Desk away in the tray. The screen reader says where to find it again.</summary>
     private void HideToTray(bool speak = true)
     {
@@ -311,7 +321,7 @@ public partial class MainForm : Form
     {
         try
         {
-            await ServiceFor(acc.Email).SendAsync(m, sentCopy: true);
+            await ServiceFor(acc.Email).SendAsync(m, saveCopy: true);
             Sounds.Play(Sound.Sent);
             return true;
         }

@@ -345,7 +345,7 @@ public class ReadForm : Form
 		using var picker = new FolderBrowserDialog
 		{
 			Description = "Choose where to save " + (list.Count == 1 ? "the attachment" : $"the {list.Count} attachments"),
-			InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Downloads",
+			SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Downloads",
 		};
 		if (picker.ShowDialog(this) != DialogResult.OK) return;
 		int saved = 0;

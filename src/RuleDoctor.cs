@@ -79,7 +79,7 @@ public static class RuleDoctor
     /// and adds no part.
     /// </summary>
     private static IEnumerable<string> Words(string s) =>
-        s.Split([';', ','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        s.Split([';', ','], StringSplitOptions.RemoveEmptyEntries).Select(w => w.Trim()).Where(w => w.Length > 0);
 
     private static readonly string[] Providers =
     [

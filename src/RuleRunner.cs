@@ -47,7 +47,7 @@ public static class RuleRunner
                 {
                     // A message that can't be read or judged is logged and skipped for this rule
                     // only. Later rules still try it.
-                    var m = store.Get("Inbox", u)!;
+                    var m = store.Get("Inbox", u, false)!;
                     using var ms = new MemoryStream();
                     // The size test uses the length of the whole serialized message.
                     m.WriteTo(ms);
@@ -56,11 +56,11 @@ public static class RuleRunner
                 catch (Exception e) { Log.Error(e, "local rule"); }
             if (hits.Count == 0) continue;
             // Flags are set while the hits are still in the Inbox, before any copy or move.
-            if (r.MarkRead) store.SetFlags("Inbox", hits, MessageFlags.Seen);
-            if (r.Flag) store.SetFlags("Inbox", hits, MessageFlags.Flagged);
+            if (r.MarkRead) store.SetFlags("Inbox", hits, MessageFlags.Seen, true);
+            if (r.Flag) store.SetFlags("Inbox", hits, MessageFlags.Flagged, true);
             foreach (var u in hits)
             {
-                var m = store.Get("Inbox", u)!;
+                var m = store.Get("Inbox", u, false)!;
                 if (r.ForwardTo.Length > 0) result.Forwards.Add((m, r.ForwardTo));
                 if (r.CopyTo.Length > 0 && !r.CopyTo.StartsWith("local:", StringComparison.Ordinal)) result.Elsewhere.Add((m, r.CopyTo, false, u));
                 // Delete wins over a move, so a deleted message is never also handed back to be
@@ -70,7 +70,7 @@ public static class RuleRunner
             if (r.CopyTo.StartsWith("local:", StringComparison.Ordinal))
             {
                 // "local:" is six characters. A copy leaves the hits in remaining for later rules.
-                store.Move("Inbox", hits, r.CopyTo.Substring(6), keep: true);
+                store.Move("Inbox", hits, r.CopyTo.Substring(6), copy: true);
                 result.Copied += hits.Count;
             }
             if (r.Delete)

@@ -91,6 +91,9 @@ public class Settings
 
     public bool TalkMailImported { get; set; }
 
+    /// <summary>Windows' high-contrast mode is on.</summary>
+    [JsonIgnore] public bool HighContrast => SystemInformation.HighContrast;
+
     public int TalkMailImportLevel { get; set; }
 
     public bool CheckSpellingBeforeSend { get; set; }

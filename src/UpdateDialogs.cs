@@ -76,7 +76,7 @@ public sealed class UpdateAvailableDialog : Form
             // notes from the top.
             notes.Select(0, 0);
             // Only the text before the first line break is spoken: the version sentence.
-            ScreenReader.Speak(this, heading.Text.Split('\n')[0], urgent: true);
+            ScreenReader.Speak(this, heading.Text.Split('\n')[0], interrupt: true);
         };
     }
 
@@ -132,7 +132,7 @@ public sealed class UpdateDownloadDialog : Form
 
     async Task RunAsync()
     {
-        ScreenReader.Speak(this, _label.Text, urgent: true);
+        ScreenReader.Speak(this, _label.Text, interrupt: true);
         var progress = new Progress<int>(pct =>
         {
             _bar.Value = pct;
@@ -142,7 +142,7 @@ public sealed class UpdateDownloadDialog : Form
             var tens = pct / 10 * 10;
             // 37 percent speaks "30 percent" once; 0 is never spoken because _spoken starts at 0,
             // and 100 never is because the dialog closes on completion.
-            if (tens > _spoken && tens < 100) { _spoken = tens; ScreenReader.Speak(this, $"{tens} percent", urgent: true); }
+            if (tens > _spoken && tens < 100) { _spoken = tens; ScreenReader.Speak(this, $"{tens} percent", interrupt: true); }
         });
         try
         {

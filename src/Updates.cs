@@ -112,7 +112,7 @@ public static class Updater
         // Content-Length wins over the manifest size; if both are 0, no progress is ever reported.
         long total = resp.Content.Headers.ContentLength ?? (portable ? info.PortableSize : info.Size), done = 0;
         using var src = await resp.Content.ReadAsStreamAsync(ct);
-        await using var dst = File.Create(path);
+        using var dst = File.Create(path);
         using var sha = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
         var buffer = new byte[1024 * 80];
         int last = -1, n;
@@ -242,7 +242,7 @@ public static class Updater
     /// </summary>
     public static string Friendly(Exception ex) => ex switch
     {
-        HttpRequestException { StatusCode: System.Net.HttpStatusCode.NotFound } => "The update isn't on the website yet. Try again later.",
+        HttpRequestException h when h.Message.Contains("404") => "The update isn't on the website yet. Try again later.",
         HttpRequestException => "Email Desk couldn't reach nordatia.net. Check your internet connection and try again.",
         TaskCanceledException => "The website took too long to answer. Try again later.",
         JsonException => "The update information on the website couldn't be read.",

@@ -128,7 +128,8 @@ public static class MessageText
     {
         var b = new StringBuilder("\r\n\r\n----- Original Message -----\r\n");
         b.Append("From: ").Append(Addresses(m.From)).Append("\r\n");
-        b.Append("Sent: ").Append(m.Date.LocalDateTime.ToString("f")).Append("\r\n");
+        // A message that came without a date says none, rather than the year 1.
+        if (m.Headers.Contains(HeaderId.Date)) b.Append("Sent: ").Append(m.Date.LocalDateTime.ToString("f")).Append("\r\n");
         b.Append("To: ").Append(Addresses(m.To)).Append("\r\n");
         if (m.Cc.Count > 0) b.Append("Cc: ").Append(Addresses(m.Cc)).Append("\r\n");
         b.Append("Subject: ").Append(m.Subject ?? "").Append("\r\n\r\n");
@@ -153,7 +154,7 @@ public static class MessageText
         b.Append("From: ").Append(Addresses(m.From)).Append("\r\n");
         b.Append("To: ").Append(Addresses(m.To)).Append("\r\n");
         if (m.Cc.Count > 0) b.Append("Cc: ").Append(Addresses(m.Cc)).Append("\r\n");
-        b.Append("Date: ").Append(m.Date.LocalDateTime.ToString("f")).Append("\r\n");
+        if (m.Headers.Contains(HeaderId.Date)) b.Append("Date: ").Append(m.Date.LocalDateTime.ToString("f")).Append("\r\n");
         b.Append("Subject: ").Append(m.Subject ?? "").Append("\r\n\r\n");
         b.Append(Body(m).TrimEnd()).Append("\r\n");
         var atts = AttachmentsOf(m);

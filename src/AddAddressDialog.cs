@@ -80,6 +80,25 @@ public class AddAddressDialog : FieldDialog
 
         _type.SelectedIndexChanged += (_, _) => SetType();
         _address.Leave += (_, _) => FillServers();
+        // Index 1 is POP, as the link above and the saved Pop3 flag read it.
+        _type.Items.AddRange(new object[] { "IMAP", "POP3", "SMTP Only" });
+        if (existing != null)
+        {
+            // Editing shows what is saved; the address counts as filled in for, so its servers stay.
+            _guessedFor = existing.Email;
+            _address.Text = existing.Email;
+            _password.Text = CredentialStore.Read(MailService.CredentialName(existing.Email)) ?? "";
+            _name.Text = existing.DisplayName;
+            _imap.Text = existing.ImapHost;
+            _imapPort.Value = existing.ImapPort;
+            _smtp.Text = existing.SmtpHost;
+            _smtpPort.Value = existing.SmtpPort;
+            _replyTo.Text = existing.ReplyTo;
+            _org.Text = existing.Organization;
+            _removeDays.Value = Math.Min(existing.RemoveAfterDays, 365);
+        }
+        _leave.Checked = existing?.LeaveOnServer ?? true;
+        _type.SelectedIndex = existing?.Pop3 == true ? 1 : 0;
 
         VerticalMargins(401);
         var ok = (Button)AddButtons("&Next", true);

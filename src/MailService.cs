@@ -58,7 +58,7 @@ public sealed class MailService : IDisposable
     public static string CredentialName(string address) => "EmailDesk:" + address.ToLowerInvariant();
 
     /// <summary>SSL from the start on the implicit-TLS ports, STARTTLS everywhere else.</summary>
-    private static SecureSocketOptions Security(int port) =>
+    internal static SecureSocketOptions Security(int port) =>
         port is 465 or 993 or 995 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls;
 
     private string Password =>

@@ -23,8 +23,50 @@ public partial class MainForm
 {
     // ---- Checking ---------------------------------------------------------
 
-    // Placeholder until the issue 'New mail arriving: the check, POP3, push, rules on new mail, blocked senders, the tray and the hide key' is done
-    private Task CheckNewMailAsync(bool announce, bool userAsked = false) => throw new NotImplementedException();
+    /// <summary>
+    /// Looks for new mail at every address, one check at a time: POP3 accounts download into Local
+    /// Folders first, then each address has its share (CheckAccountAsync). What is new is said,
+    /// watched conversations first; a check the user asked for also says when nothing is new.
+    /// </summary>
+    private async Task CheckNewMailAsync(bool announce, bool userAsked = false)
+    {
+        if (_checking) return;
+        _checking = true;
+        var said = new List<string>();
+        bool refresh = false;
+        try
+        {
+            foreach (var account in _settings.Accounts.Where(a => a.Pop3 && _settings.Addresses.Contains(a.Email, StringComparer.OrdinalIgnoreCase)).ToList())
+            {
+                try { await LocalStore.Instance.DownloadPop3Async(account, _settings); }
+                catch (Exception ex)
+                {
+                    Log.Error(ex, "POP3 " + account.Email);
+                    if (userAsked) Problem(account.Email + ": " + Friendly(ex));
+                }
+            }
+            // POP3 mail is looked at once, in Local Folders, which joins the address box once it holds mail.
+            var addresses = _settings.Addresses.Where(a => _settings.Account(a)?.Pop3 != true).ToList();
+            if (_settings.Accounts.Any(a => a.Pop3) || LocalStore.HasMail)
+            {
+                addresses.Add("Local Folders");
+                if (!_address.Items.Contains("Local Folders")) FillAddresses(CurrentAddress);
+            }
+            foreach (var address in addresses)
+                refresh |= await CheckAccountAsync(address, said);
+            if (refresh) await LoadMessagesAsync();
+        }
+        finally { _checking = false; }
+        if (said.Count > 0 && announce)
+        {
+            Sounds.Play(Sound.NewMail);
+            // OrderBy keeps each address's order, with every watched conversation ahead.
+            Announce((said.Count == 1 ? "New mail." : $"New mail: {said.Count} messages.") + (_settings.SpeakNewMail
+                ? " " + string.Join(". ", said.OrderBy(s => s.StartsWith("Watched conversation.") ? 0 : 1)) + "." : ""));
+        }
+        else if (userAsked && said.Count == 0)
+            Announce("No new mail.");
+    }
 
     /// <summary>
     /// One account's share of a mail check: mail from blocked senders goes to
@@ -131,28 +173,16 @@ public partial class MainForm
     /// The tray area icon: a screen reader user has no taskbar, and sometimes
     /// not much of a window to go at, so the everyday actions are here too.
     /// </summary>
-    private void InitTray()
+    private void InitTray(ContextMenuStrip menu)
     {
         _tray = new NotifyIcon
         {
             Icon = _settings.HighContrast ? HighContrastAppIcon() ?? AppIcon() : AppIcon(), Text = "Email Desk", Visible = true,
-            ContextMenuStrip = new ContextMenuStrip()
+            ContextMenuStrip = menu
         };
-        var menu = _tray.ContextMenuStrip;
-        void Add(string text, Action a)
-        {
-            var item = new ToolStripMenuItem(text);
-            item.Click += (_, _) => a();
-            menu.Items.Add(item);
-        }
-        Add("Open Email &Desk", ShowFromTray);
-        Add("New &message", () => { ShowFromTray(); new ComposeForm(this, CurrentAddress ?? "").Show(); });
-        Add("Check mail", () => { ShowFromTray(); CheckNewMailAsync(true, true); });
-        Add("Open calendar", () => ShowCalendar());
-        _tray.MouseDoubleClick += (_, e) => { if (e.Button == MouseButtons.Left) ShowFromTray(); };
         // The _hiddenToTray check stops the Resize raised while hiding from hiding the window
-        // again.
-        Resize += (_, _) => { if (WindowState == FormWindowState.Minimized && _settings.MinimizeToTray && !_hiddenToTray) HideToTray(true); };
+        // again; coming back from minimized clears it.
+        Resize += (_, _) => { if (WindowState != FormWindowState.Minimized) _hiddenToTray = false; else if (_settings.MinimizeToTray && !_hiddenToTray) HideToTray(true); };
         FormClosing += (_, e) =>
         {
             // Only a user's close is turned into hiding. _exiting lets a real exit through, and a
@@ -166,7 +196,6 @@ public partial class MainForm
             // The icon is hidden before disposal so it leaves the notification area.
             if (_tray != null) { _tray.Visible = false; _tray.Dispose(); }
         };
-        _calendarTimer.Tick += (_, _) => CheckCalendarReminders();
     }
 
     private async Task CheckReceiptAsync(string accountAddress, string folder, MimeMessage m)

@@ -34,13 +34,7 @@ public partial class MainForm : Form
         menu.Items.Add(new ToolStripSeparator());
         Item("E&xit", ExitEmailDesk);
 
-        _tray = new NotifyIcon
-        {
-            Icon = Icon ?? SystemIcons.Application,
-            Text = "Email Desk",
-            Visible = true,
-            ContextMenuStrip = menu
-        };
+        InitTray(menu);
         // A right click shows the window as well as opening the menu.
         _tray.MouseClick += (_, e) => { if (e.Button == MouseButtons.Left || e.Button == MouseButtons.Right) ShowFromTray(); };
 
@@ -52,16 +46,6 @@ public partial class MainForm : Form
             return i;
         }
 
-        // Closing the window with the X puts Email Desk in the tray instead of exiting; File, Exit really closes it.
-        Resize += (_, _) => { if (WindowState == FormWindowState.Minimized) HideToTray(false); else _hiddenToTray = false; };
-        FormClosing += (_, e) =>
-        {
-            // Letting a Windows shutdown through keeps the cancel below from holding up logoff.
-            // Only ExitEmailDesk sets _exiting.
-            if (_exiting || e.CloseReason == CloseReason.WindowsShutDown) return;
-            e.Cancel = true;
-            HideToTray(false);
-        };
         // Ends the whole process, with the tray icon, calendar and reminder windows, once the main
         // window has really closed.
         FormClosed += (_, _) => Environment.Exit(0);
@@ -77,9 +61,9 @@ public partial class MainForm : Form
         if (_settings.StartInTray) BeginInvoke(new Action(() => HideToTray(false)));
     }
 
-    private void CheckNow() => _ = CheckNewMailAsync(true, true);
+    private void CheckNow() { ShowFromTray(); _ = CheckNewMailAsync(true, true); }
 
-    private void NewMessage() => new ComposeForm(this, CurrentAddress ?? "").Show();
+    private void NewMessage() { ShowFromTray(); new ComposeForm(this, CurrentAddress ?? "").Show(); }
 
     /// <summary>The program's icon; there is no art of its own yet, so the system's application icon.</summary>
     private Icon AppIcon() => SystemIcons.Application;

@@ -206,8 +206,10 @@ public class ReadForm : Form
 			// After the form is disposed, or while the page is hidden behind the plain text, every
 			// key passes through untouched.
 			if (f.IsDisposed || f._web is null || !f._web.IsHandleCreated || !f._web.Visible) return false;
-			// Only keys bound for the web view's own window, or a window inside it.
-			if (m.HWnd != f._web.Handle && !IsChild(f._web.Handle, m.HWnd)) return false;
+			// Only keys bound for the web view's own window, or a window inside it. Where user32
+			// has no IsChild (Mono), no other window counts as inside it.
+			try { if (m.HWnd != f._web.Handle && !IsChild(f._web.Handle, m.HWnd)) return false; }
+			catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { return false; }
 			// The low word of wParam is the virtual-key code; the modifier state is not in the
 			// message, so it is read from ModifierKeys instead.
 			var key = (Keys)((int)m.WParam & 0xFFFF);

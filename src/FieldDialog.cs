@@ -41,6 +41,13 @@ public class FieldDialog : Form
         control.Width = width;
         control.AccessibleName = label.Replace("&", "").Trim().TrimEnd(':');
         control.TabIndex = _tab++;
+        // In a row, each label sits beside its field.
+        if (into.Tag == Row)
+        {
+            var pair = new FlowLayoutPanel { AutoSize = true, WrapContents = false, TabIndex = caption.TabIndex };
+            into.Controls.Add(pair);
+            into = pair;
+        }
         into.Controls.Add(caption);
         into.Controls.Add(control);
         return control;
@@ -56,10 +63,13 @@ public class FieldDialog : Form
         return control;
     }
 
-    /// <summary>A line inside a group whose fields sit side by side, wrapping when they don't fit.</summary>
+    /// <summary>Marks the panels AddRow(group) makes.</summary>
+    static readonly object Row = new();
+
+    /// <summary>A part of a group whose fields each have their label beside them.</summary>
     protected FlowLayoutPanel AddRow(GroupBox group)
     {
-        var row = new FlowLayoutPanel { AutoSize = true, WrapContents = true, MaximumSize = new Size(700, 0), TabIndex = _tab++ };
+        var row = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Tag = Row, TabIndex = _tab++ };
         Inner(group).Controls.Add(row);
         return row;
     }
@@ -67,8 +77,8 @@ public class FieldDialog : Form
     /// <summary>A captioned group; its mnemonic moves to the first field in it.</summary>
     protected GroupBox AddGroup(string caption)
     {
-        var group = new GroupBox { Text = caption, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(6), TabIndex = _tab++ };
-        group.Controls.Add(new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true });
+        var group = new GroupBox { Text = caption, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, TabIndex = _tab++ };
+        group.Controls.Add(new FlowLayoutPanel { Location = new Point(6, 20), FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink });
         _column.Controls.Add(group);
         return group;
     }
@@ -138,5 +148,7 @@ public class FieldDialog : Form
         int below = Controls.OfType<Control>().Where(c => c != _column && c.Dock == DockStyle.Bottom).Sum(c => c.PreferredSize.Height);
         ClientSize = new Size(Math.Min(want.Width + SystemInformation.VerticalScrollBarWidth + 20, screen.Width * 9 / 10),
             Math.Min(want.Height + below, screen.Height * 9 / 10));
+        // A problem said by Fail wraps to the dialog's width.
+        _problem.MaximumSize = new Size(ClientSize.Width, 0);
     }
 }

@@ -381,6 +381,7 @@ public partial class MainForm : Form
         _timer.Interval = CheckInterval();
         LoadMessagesAsync();
         RestartWatchers();
+        ApplyHideKey();
     }
 
     private async Task LoadFoldersAsync()

@@ -38,7 +38,8 @@ public partial class MainForm
         {
             foreach (var account in _settings.Accounts.Where(a => a.Pop3 && _settings.Addresses.Contains(a.Email, StringComparer.OrdinalIgnoreCase)).ToList())
             {
-                try { await LocalStore.Instance.DownloadPop3Async(account, _settings); }
+                // Downloaded mail is new to Local Folders even when the first look there doesn't announce it.
+                try { if ((await LocalStore.Instance.DownloadPop3Async(account, _settings)).Count > 0) refresh |= CurrentAddress == LocalStore.Name; }
                 catch (Exception ex)
                 {
                     Log.Error(ex, "POP3 " + account.Email);

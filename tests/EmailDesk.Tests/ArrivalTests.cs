@@ -1,0 +1,192 @@
+using System.Reflection;
+using MailKit.Net.Pop3;
+using MimeKit;
+
+namespace EmailDesk.Tests;
+
+/// <summary>New mail arriving, against the local mail host. Only friend@ (checked and watched) and
+/// outside@ (POP3) are used, never me@, whose mail other work relies on; every message has a
+/// subject of its own, and other mail may come and go meanwhile.</summary>
+public class ArrivalTests
+{
+    const string Friend = "friend@example.test", Outside = "outside@example.test";
+
+    static string Unique(string word) => word + " " + Guid.NewGuid().ToString("N")[..8];
+
+    static MailAccount Account(string email)
+    {
+        CredentialStore.Save(MailService.CredentialName(email), email, "secret");
+        return MailAccount.Guess(email);
+    }
+
+    static Task Send(string to, string subject, string from = Outside) =>
+        new MailService(Account(Outside)).SendAsync(TestData.Message(from, subject, to: to), default, false);
+
+    static async Task Until(Func<Task<bool>> done)
+    {
+        for (var end = DateTime.Now.AddSeconds(30); !await done(); await Task.Delay(300))
+            Assert.True(DateTime.Now < end, "timed out");
+    }
+
+    static async Task<List<string>> UnreadAtFriend() =>
+        (await new MailService(Account(Friend)).UnreadInboxAsync()).Select(l => l.Subject).ToList();
+
+    static object? Private(object o, string name, params object[] args)
+    {
+        const BindingFlags any = BindingFlags.NonPublic | BindingFlags.Instance;
+        return args.Length == 0 && o.GetType().GetField(name, any) is { } f
+            ? f.GetValue(o) : o.GetType().GetMethod(name, any)!.Invoke(o, args);
+    }
+
+    /// <summary>The main window, never shown, checking friend@ alone; its continuations run on the
+    /// thread pool, as there is no message loop here.</summary>
+    static MainForm Main(Action<Settings> set)
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        var form = new MainForm();
+        var s = (Settings)Private(form, "_settings")!;
+        s.Addresses.Clear();
+        s.Addresses.Add(Friend);
+        s.Accounts.Add(Account(Friend));
+        set(s);
+        return form;
+    }
+
+    static async Task<string> Check(MainForm form, bool announce = true)
+    {
+        await (Task)Private(form, "CheckNewMailAsync", announce, true)!;
+        return ((Label)Private(form, "_status")!).Text;
+    }
+
+    [Fact]
+    public async Task NewMailIsSaidButNotWhatWasThereAtTheFirstLook()
+    {
+        using var form = Main(_ => { });
+        string before = Unique("ArrivalBefore"), after = Unique("ArrivalAfter");
+        await Send(Friend, before);
+        await Until(async () => (await UnreadAtFriend()).Contains(before));
+        // The first check after start only learns what is there.
+        Assert.DoesNotContain(before, await Check(form));
+        await Send(Friend, after);
+        string said = "";
+        await Until(async () => (said = await Check(form)).Contains(after));
+        Assert.StartsWith("New mail", said);
+        Assert.DoesNotContain(before, said);
+    }
+
+    [Fact]
+    public async Task WatcherCallsBackWhenMailArrives()
+    {
+        var arrived = new TaskCompletionSource<bool>();
+        using var watcher = new InboxWatcher(Account(Friend), () => arrived.TrySetResult(true));
+        watcher.Start();
+        // Time for it to be connected and idling before the mail arrives.
+        await Task.Delay(3000);
+        await Send(Friend, Unique("ArrivalPush"));
+        Assert.Same(arrived.Task, await Task.WhenAny(arrived.Task, Task.Delay(20000)));
+    }
+
+    [Fact]
+    public async Task RulesIgnoredAndWatchedConversationsMeetNewMail()
+    {
+        string moved = Unique("ArrivalMoved"), forwarded = Unique("ArrivalForwarded"), ignored = Unique("ArrivalIgnored"),
+            plain = Unique("ArrivalPlain"), watched = Unique("ArrivalWatched");
+        using var form = Main(s =>
+        {
+            s.Rules.Add(new MailRule { SubjectContains = moved, MoveTo = RuleRunner.Code(Friend, "Trash") });
+            s.Rules.Add(new MailRule { SubjectContains = forwarded, ForwardTo = Outside });
+            s.IgnoredConversations.Add(MessageText.ConversationKey(ignored));
+            s.WatchedConversations.Add(MessageText.ConversationKey(watched));
+        });
+        await Check(form, announce: false);
+        foreach (var subject in new[] { moved, forwarded, ignored, plain, watched })
+            await Send(Friend, subject);
+        await Until(async () => (await UnreadAtFriend()).Contains(watched));
+        string said = await Check(form);
+        Assert.DoesNotContain(moved, said);
+        Assert.DoesNotContain(ignored, said);
+        Assert.Contains(forwarded, said);
+        // The watched conversation comes first though its message came last.
+        Assert.True(said.IndexOf(watched) >= 0 && said.IndexOf(watched) < said.IndexOf(plain), said);
+        var unread = await UnreadAtFriend();
+        Assert.DoesNotContain(moved, unread);
+        Assert.DoesNotContain(ignored, unread);
+        await Until(async () => (await new MailService(Account(Outside)).UnreadInboxAsync()).Any(l => l.Subject == "Fw: " + forwarded));
+    }
+
+    /// <summary>What outside@'s POP3 mailbox holds, by UIDL.</summary>
+    static async Task<Dictionary<string, string>> OnServer()
+    {
+        using var pop = new Pop3Client();
+        await pop.ConnectAsync("mail.example.test", 995, true);
+        await pop.AuthenticateAsync(Outside, "secret");
+        var uids = await pop.GetMessageUidsAsync();
+        var held = new Dictionary<string, string>();
+        for (int i = 0; i < uids.Count; i++)
+            held[uids[i]] = (await pop.GetMessageHeadersAsync(i))[HeaderId.Subject] ?? "";
+        await pop.DisconnectAsync(true);
+        return held;
+    }
+
+    [Fact]
+    public async Task Pop3LeavesOnTheServerRemovesAfterDaysOrTakesAtOnce()
+    {
+        var a = Account(Outside);
+        a.Pop3 = true;
+        a.ImapPort = 995;
+        var s = new Settings();
+        // What is there already counts as downloaded, so nothing of others' is taken below.
+        await LocalStore.Instance.DownloadPop3Async(a, s);
+        string kept = Unique("ArrivalKept"), taken = Unique("ArrivalTaken");
+        await Send(Outside, kept, Friend);
+        await Until(async () => (await OnServer()).ContainsValue(kept));
+        await LocalStore.Instance.DownloadPop3Async(a, s);
+        Assert.Contains(LocalStore.Instance.List(LocalStore.Inbox, int.MaxValue).Page, l => l.Subject == kept);
+        var uid = (await OnServer()).Single(p => p.Value == kept).Key;
+
+        // Downloaded more than a day ago: it goes with the next download, and only it.
+        a.RemoveAfterDays = 1;
+        a.PopDownloaded[uid] = DateTime.Now.AddDays(-2);
+        await LocalStore.Instance.DownloadPop3Async(a, s);
+        Assert.DoesNotContain(uid, (await OnServer()).Keys);
+
+        a.LeaveOnServer = false;
+        await Send(Outside, taken, Friend);
+        await Until(async () => (await OnServer()).ContainsValue(taken));
+        await LocalStore.Instance.DownloadPop3Async(a, s);
+        Assert.DoesNotContain(taken, (await OnServer()).Values);
+        Assert.Contains(LocalStore.Instance.List(LocalStore.Inbox, int.MaxValue).Page, l => l.Subject == taken);
+    }
+
+    [Fact]
+    public void HotKeyMessageBringsTheWindowBack()
+    {
+        // Mono has no RegisterHotKey, so the message Windows would send is sent here. (Hiding
+        // again needs the window in front, which Mono only knows of under a window manager.)
+        using var form = new Unstarted();
+        void Press(int id) => typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(form, [Message.Create(form.Handle, 0x0312, (IntPtr)id, IntPtr.Zero)]);
+        Press(21575);
+        Assert.False(form.Visible);
+        Press(21576);
+        Assert.True(form.Visible);
+    }
+
+    /// <summary>The main window without its startup (no address to add, no mail to fetch).</summary>
+    sealed class Unstarted : MainForm { protected override void OnShown(EventArgs e) { } }
+
+    [Fact]
+    public void StartWithWindowsAddsAndRemovesTheRunEntry()
+    {
+        // The registry is the user's own (Mono keeps it under ~/.mono), so it is left as found.
+        bool was = StartWithWindows.IsOn;
+        try
+        {
+            StartWithWindows.Set(true);
+            Assert.True(StartWithWindows.IsOn);
+            StartWithWindows.Set(false);
+            Assert.False(StartWithWindows.IsOn);
+        }
+        finally { StartWithWindows.Set(was); }
+    }
+}

@@ -12,6 +12,22 @@ internal static class TestData
     [ModuleInitializer]
     internal static void UseTemporaryHome() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
 
+    /// <summary>An account on the local mail host (../shared/mailhost) with its password saved, as Add an Address leaves it.</summary>
+    public static MailAccount Account(string address)
+    {
+        CredentialStore.Save(MailService.CredentialName(address), address, "secret");
+        return MailAccount.Guess(address);
+    }
+
+    /// <summary>Asks again for up to 20 seconds, for mail the mail host is still delivering.</summary>
+    public static async Task<T> Eventually<T>(Func<Task<T>> ask, Func<T, bool> done)
+    {
+        var until = DateTime.Now.AddSeconds(20);
+        T answer;
+        while (!done(answer = await ask()) && DateTime.Now < until) await Task.Delay(300);
+        return answer;
+    }
+
     public static MimeMessage Message(string from, string subject, string body = "Hello", string to = "me@example.test")
     {
         var m = new MimeMessage();

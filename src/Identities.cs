@@ -49,6 +49,9 @@ public static class Identities
             ? Directory.GetDirectories(Folder).Select(Path.GetFileName).OfType<string>().Order(StringComparer.CurrentCultureIgnoreCase)
             : [])];
 
+    /// <summary>Makes a new identity: an empty folder, which gets its settings when it is first used.</summary>
+    public static void Add(string name) => Directory.CreateDirectory(Path.Combine(Folder, name));
+
     public static void SetCurrent(string name)
     {
         var c = Read();

@@ -8,12 +8,14 @@ public class IdentitiesDialog : FieldDialog
 {
     readonly ListBox _list = new() { Height = 160 };
     List<string> _names = [];
+    readonly bool _startup;
 
     /// <summary>The identity chosen ("" for the main one), or null when cancelled or none is chosen.</summary>
     public string? SwitchTo { get; private set; }
 
     public IdentitiesDialog(bool startup) : base(startup ? "Which Identity? - Email Desk" : "Identities - Email Desk")
     {
+        _startup = startup;
         AddField("&Work as:", _list, 360);
         if (!startup) AddRow(new Button { Text = "&New Identity..." }).Click += (_, _) => New();
         var ask = AddRow(new CheckBox { Text = "&Ask which identity to work as the next time Email Desk starts", Checked = Identities.AskAtStart });
@@ -40,7 +42,7 @@ public class IdentitiesDialog : FieldDialog
         _names = Identities.All();
         _list.Items.Clear();
         foreach (var n in _names)
-            _list.Items.Add((n.Length == 0 ? "Main identity" : n) + (n == Settings.Identity ? " (in use now)" : ""));
+            _list.Items.Add((n.Length == 0 ? "Main identity" : n) + (n != Settings.Identity ? "" : _startup ? " (used last time)" : " (in use now)"));
         _list.SelectedIndex = Math.Max(0, _names.IndexOf(select));
     }
 

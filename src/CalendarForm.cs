@@ -288,18 +288,18 @@ public class AppointmentForm : FieldDialog
                     (existing.MyResponse.Length > 0 ? ". Your answer: " + existing.MyResponse.ToLowerInvariant() + "." : "."));
         var title = AddField("&Title:", new TextBox { Text = a.Title }, 400);
         var location = AddField("&Location:", new TextBox { Text = a.Location }, 400);
-        var allDay = AddRow(new CheckBox { Text = "All &day", Checked = a.AllDay });
-        var from = AddField("&Starts:", new DateTimePicker { Format = DateTimePickerFormat.Custom, Value = a.Start }, 300);
+        var allDay = AddRow(new CheckBox { Text = "All da&y", Checked = a.AllDay });
+        var from = AddField("&Starts:", new DateTimePicker { Format = DateTimePickerFormat.Custom, Value = a.Start }, 400);
         // An all-day appointment ends at midnight after its last day; the box shows that last day.
-        var to = AddField("&Ends:", new DateTimePicker { Format = DateTimePickerFormat.Custom, Value = a.AllDay && a.End > a.Start ? a.End.AddDays(-1) : a.End }, 300);
+        var to = AddField("&Ends:", new DateTimePicker { Format = DateTimePickerFormat.Custom, Value = a.AllDay && a.End > a.Start ? a.End.AddDays(-1) : a.End }, 400);
         var repeat = AddField("&Repeats:", new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }, 160);
         repeat.Items.AddRange(new object[] { "Never", "Daily", "Weekly", "Monthly", "Yearly" });
         repeat.SelectedIndex = Math.Max(0, repeat.Items.IndexOf(a.Repeat));
         var stops = AddRow(new CheckBox { Text = "Stops &after a date", Checked = a.RepeatUntil != null });
-        var until = AddField("Last &date it repeats:", new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = DayFormat, Value = a.RepeatUntil ?? a.Start.Date.AddMonths(1) }, 300);
+        var until = AddField("Last &date it repeats:", new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = DayFormat, Value = a.RepeatUntil ?? a.Start.Date.AddMonths(1) }, 400);
         var remind = AddRow(new CheckBox { Text = "Re&mind me", Checked = a.ReminderMinutes >= 0 });
         var minutes = AddField("Minutes &before:", new NumericUpDown { Minimum = 0, Maximum = 10080, Value = Math.Clamp(a.ReminderMinutes >= 0 ? a.ReminderMinutes : settings.DefaultReminderMinutes, 0, 10080) }, 90);
-        var invite = meeting ? AddField("&Invite (addresses, separated by commas):", new TextBox { Text = string.Join(", ", a.Attendees.Select(p => new MailboxAddress(p.Name, p.Email).ToString())) }, 400) : null;
+        var invite = meeting ? AddField(existing == null || existing.IAmOrganizer ? "&Invite (addresses, separated by commas):" : "&People invited:", new TextBox { Text = string.Join(", ", a.Attendees.Select(p => new MailboxAddress(p.Name, p.Email).ToString())) }, 400) : null;
         var notes = AddField("N&otes:", new TextBox { Text = a.Notes, Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Height = 90 }, 400);
 
         void Shape()
@@ -318,7 +318,7 @@ public class AppointmentForm : FieldDialog
         var last = from.Value;
         from.ValueChanged += (_, _) => { to.Value = to.Value + (from.Value - last); last = from.Value; };
 
-        var ok = AddButtons(meeting && (existing == null || existing.IAmOrganizer) ? "&Send" : "OK");
+        var ok = AddButtons(meeting && (existing == null || existing.IAmOrganizer) ? "Send" : "OK");
         ok.Click += (_, _) =>
         {
             static DateTime Minute(DateTime t) => new(t.Year, t.Month, t.Day, t.Hour, t.Minute, 0);

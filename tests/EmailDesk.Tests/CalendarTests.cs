@@ -84,6 +84,25 @@ public class CalendarTests
     }
 
     [Fact]
+    public async Task AnsweringPutsTheMeetingOnTheCalendarAndDecliningTakesItOff()
+    {
+        using var main = new MainForm();
+        main.Settings.Addresses.Add("friend@example.test");
+        main.Settings.Accounts.Add(MailAccount.Guess("friend@example.test"));
+        // A published meeting is answered without mail, so no server is needed.
+        var a = Meeting();
+        var m = Sent(Calendar.BuildRequest(a, Me, "PUBLISH"));
+
+        await main.AnswerMeetingAsync("friend@example.test", m, "TENTATIVE");
+        var saved = Calendar.Find(a.Uid)!;
+        Assert.Equal(("TENTATIVE", false, "friend@example.test", main.Settings.DefaultReminderMinutes), (saved.MyResponse, saved.IAmOrganizer, saved.AccountId, saved.ReminderMinutes));
+        Assert.Equal("TENTATIVE", saved.Attendees.Single(p => p.Email == "friend@example.test").Status);
+
+        await main.AnswerMeetingAsync("friend@example.test", m, "DECLINED");
+        Assert.Null(Calendar.Find(a.Uid));
+    }
+
+    [Fact]
     public void CancelGoesToEveryoneOrOnlyToThoseTakenOff()
     {
         var a = Meeting();

@@ -37,7 +37,9 @@ public class ReportDialog : FieldDialog
             {
                 Log.Error(ex.GetBaseException(), "report");
                 Sounds.Play(Sound.Problem);
-                Fail(text, "It couldn't be sent (" + ex.GetBaseException().Message + "). Check your internet connection and try again.");
+                // On Send, so what was written stays as it is and one key tries again.
+                send.Enabled = true;
+                Fail(send, "It couldn't be sent: " + ex.GetBaseException().Message);
             }
             finally
             {

@@ -58,7 +58,7 @@ public sealed class UpdateAvailableDialog : Form
 
         Controls.Add(new FlowLayoutPanel
         {
-            AutoSize = true, FlowDirection = FlowDirection.TopDown,
+            AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false,
             Controls =
             {
                 heading,

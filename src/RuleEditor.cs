@@ -12,14 +12,14 @@ public class RuleEditor : FieldDialog
     private readonly List<string> _codes;
     private readonly TextBox _name = new();
     private readonly TextBox _from = new(), _to = new(), _cc = new(), _subject = new(), _body = new(), _forward = new();
-    private readonly CheckBox _all = new() { Text = "For a&ll messages" }, _attachment = new() { Text = "Has an a&ttachment" }, _high = new() { Text = "&High priority" };
+    private readonly CheckBox _all = new() { Text = "For all message&s" }, _attachment = new() { Text = "Has an &attachment" }, _high = new() { Text = "&High priority" };
     private readonly NumericUpDown _larger = new() { Maximum = 10_000_000 };
     private readonly ComboBox _any = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly ComboBox _account = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly ComboBox _move = new() { DropDownStyle = ComboBoxStyle.DropDownList }, _copy = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly CheckBox _delete = new() { Text = "D&elete it" }, _read = new() { Text = "Mar&k as read" }, _flag = new() { Text = "Fla&g it" },
         _watch = new() { Text = "&Watch the conversation" }, _ignore = new() { Text = "&Ignore the conversation" },
-        _server = new() { Text = "Delete it from the ser&ver" }, _stop = new() { Text = "&Stop processing more rules" };
+        _server = new() { Text = "Delete it from the se&rver" }, _stop = new() { Text = "Sto&p processing more rules" };
     private readonly List<string> _addresses;
 
     /// <summary>A copy of the rule given, with what was chosen here.</summary>
@@ -65,12 +65,12 @@ public class RuleEditor : FieldDialog
             AddField("S&ubject contains:", _subject, 420, when).Text = rule.SubjectContains;
             AddField("&Message contains:", _body, 420, when).Text = rule.BodyContains;
             var tests = AddRow(when);
-            AddField("Larger than, in KB (0 for any size):", _larger, 100, tests).Value = rule.LargerThanKB;
+            AddField("&Larger than, in KB (0 for any size):", _larger, 100, tests).Value = rule.LargerThanKB;
             foreach (var c in new[] { _attachment, _high, _all }) tests.Controls.Add(c);
             var how = AddRow(when);
-            AddField("Needs:", _any, 220, how).Items.AddRange(["all of these conditions", "any one of them"]);
+            AddField("Com&bine the conditions:", _any, 220, how).Items.AddRange(["every one must be met", "any one is enough"]);
             _any.SelectedIndex = rule.MatchAny ? 1 : 0;
-            AddField("Mail to:", _account, 220, how).Items.Add("any of my addresses");
+            AddField("Onl&y mail to:", _account, 220, how).Items.Add("any of my addresses");
             foreach (var a in _addresses) _account.Items.Add(a);
             _account.SelectedIndex = _addresses.IndexOf(rule.AccountId) + 1;
             _attachment.Checked = rule.HasAttachment;
@@ -80,7 +80,7 @@ public class RuleEditor : FieldDialog
             var todo = AddGroup("Do this");
             AddField("Mo&ve to folder:", _move, 420, todo);
             AddField("C&opy to folder:", _copy, 420, todo);
-            AddField("Forward to (addresses):", _forward, 420, todo).Text = rule.ForwardTo;
+            AddField("Forwar&d to (addresses):", _forward, 420, todo).Text = rule.ForwardTo;
             var acts = AddRow(todo);
             foreach (var c in new[] { _delete, _read, _flag, _watch, _ignore, _server, _stop }) acts.Controls.Add(c);
             (_delete.Checked, _read.Checked, _flag.Checked, _watch.Checked) = (rule.Delete, rule.MarkRead, rule.Flag, rule.Watch);

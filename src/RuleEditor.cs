@@ -57,35 +57,30 @@ public class RuleEditor : FieldDialog
         }
         else
         {
-            var when = AddGroup("When a message arrives");
-            AddNote("Words in a box may be several, separated by ; or , and any one of them matches.", when);
-            AddField("&From contains:", _from, 420, when);
-            AddField("&To contains:", _to, 420, when).Text = rule.ToContains;
-            AddField("&Cc contains:", _cc, 420, when).Text = rule.CcContains;
-            AddField("S&ubject contains:", _subject, 420, when).Text = rule.SubjectContains;
-            AddField("&Message contains:", _body, 420, when).Text = rule.BodyContains;
-            var tests = AddRow(when);
-            AddField("&Larger than, in KB (0 for any size):", _larger, 100, tests).Value = rule.LargerThanKB;
-            foreach (var c in new[] { _attachment, _high, _all }) tests.Controls.Add(c);
-            var how = AddRow(when);
-            AddField("Com&bine the conditions:", _any, 220, how).Items.AddRange(["every one must be met", "any one is enough"]);
+            // No groups: Mono sizes a group by its caption rather than its fields, so the fields
+            // stand in the column under a note that says what they are for.
+            AddNote("When a message arrives. A box may hold several words, separated by ; or , and any one of them matches.");
+            AddField("&From contains:", _from, 420);
+            AddField("&To contains:", _to, 420).Text = rule.ToContains;
+            AddField("&Cc contains:", _cc, 420).Text = rule.CcContains;
+            AddField("S&ubject contains:", _subject, 420).Text = rule.SubjectContains;
+            AddField("&Message contains:", _body, 420).Text = rule.BodyContains;
+            AddField("&Larger than, in KB (0 for any size):", _larger, 100).Value = rule.LargerThanKB;
+            foreach (var c in new[] { _attachment, _high, _all }) AddRow(c);
+            AddField("Com&bine the conditions:", _any, 220).Items.AddRange(["every one must be met", "any one is enough"]);
             _any.SelectedIndex = rule.MatchAny ? 1 : 0;
-            AddField("Onl&y mail to:", _account, 220, how).Items.Add("any of my addresses");
+            AddField("Onl&y mail to:", _account, 220).Items.Add("any of my addresses");
             foreach (var a in _addresses) _account.Items.Add(a);
             _account.SelectedIndex = _addresses.IndexOf(rule.AccountId) + 1;
-            _attachment.Checked = rule.HasAttachment;
-            _high.Checked = rule.HighPriority;
-            _all.Checked = rule.AllMessages;
+            (_attachment.Checked, _high.Checked, _all.Checked) = (rule.HasAttachment, rule.HighPriority, rule.AllMessages);
 
-            var todo = AddGroup("Do this");
-            AddField("Mo&ve to folder:", _move, 420, todo);
-            AddField("C&opy to folder:", _copy, 420, todo);
-            AddField("Forwar&d to (addresses):", _forward, 420, todo).Text = rule.ForwardTo;
-            var acts = AddRow(todo);
-            foreach (var c in new[] { _delete, _read, _flag, _watch, _ignore, _server, _stop }) acts.Controls.Add(c);
+            AddNote("Do this:");
+            AddField("Mo&ve to folder:", _move, 420);
+            AddField("C&opy to folder:", _copy, 420);
+            AddField("Forwar&d to (addresses):", _forward, 420).Text = rule.ForwardTo;
+            foreach (var c in new[] { _delete, _read, _flag, _watch, _ignore, _server, _stop }) AddRow(c);
             (_delete.Checked, _read.Checked, _flag.Checked, _watch.Checked) = (rule.Delete, rule.MarkRead, rule.Flag, rule.Watch);
             (_ignore.Checked, _server.Checked, _stop.Checked) = (rule.Ignore, rule.DeleteFromServer, rule.StopProcessing);
-            foreach (var c in tests.Controls.OfType<CheckBox>().Concat(acts.Controls.OfType<CheckBox>())) c.AutoSize = true;
         }
         AddButtons("OK", center: true).Click += (_, _) => Check();
         Shown += (_, _) => { var first = filing ? (Control)_move : _name; first.Focus(); };

@@ -57,34 +57,39 @@ public class RuleEditor : FieldDialog
         }
         else
         {
-            // No groups: Mono sizes a group by its caption rather than its fields, so the fields
-            // stand in the column under a note that says what they are for.
+            // No groups: Mono sizes a group by its caption rather than its fields. Each line holds
+            // its label beside its field, or several check boxes, so the whole rule fits on screen.
             AddNote("When a message arrives. A box may hold several words, separated by ; or , and any one of them matches.");
-            AddField("&From contains:", _from, 420);
-            AddField("&To contains:", _to, 420).Text = rule.ToContains;
-            AddField("&Cc contains:", _cc, 420).Text = rule.CcContains;
-            AddField("S&ubject contains:", _subject, 420).Text = rule.SubjectContains;
-            AddField("&Message contains:", _body, 420).Text = rule.BodyContains;
-            AddField("&Larger than, in KB (0 for any size):", _larger, 100).Value = rule.LargerThanKB;
-            foreach (var c in new[] { _attachment, _high, _all }) AddRow(c);
-            AddField("Com&bine the conditions:", _any, 220).Items.AddRange(["every one must be met", "any one is enough"]);
+            AddField("&From contains:", _from, 420, Line());
+            AddField("&To contains:", _to, 420, Line()).Text = rule.ToContains;
+            AddField("&Cc contains:", _cc, 420, Line()).Text = rule.CcContains;
+            AddField("S&ubject contains:", _subject, 420, Line()).Text = rule.SubjectContains;
+            AddField("&Message contains:", _body, 420, Line()).Text = rule.BodyContains;
+            AddField("&Larger than, in KB (0 for any size):", _larger, 100, Line()).Value = rule.LargerThanKB;
+            Line().Controls.AddRange([_attachment, _high, _all]);
+            var how = Line();
+            AddField("Com&bine the conditions:", _any, 200, how).Items.AddRange(["every one must be met", "any one is enough"]);
             _any.SelectedIndex = rule.MatchAny ? 1 : 0;
-            AddField("Onl&y mail to:", _account, 220).Items.Add("any of my addresses");
+            AddField("Onl&y mail to:", _account, 200, how).Items.Add("any of my addresses");
             foreach (var a in _addresses) _account.Items.Add(a);
             _account.SelectedIndex = _addresses.IndexOf(rule.AccountId) + 1;
             (_attachment.Checked, _high.Checked, _all.Checked) = (rule.HasAttachment, rule.HighPriority, rule.AllMessages);
 
             AddNote("Do this:");
-            AddField("Mo&ve to folder:", _move, 420);
-            AddField("C&opy to folder:", _copy, 420);
-            AddField("Forwar&d to (addresses):", _forward, 420).Text = rule.ForwardTo;
-            foreach (var c in new[] { _delete, _read, _flag, _watch, _ignore, _server, _stop }) AddRow(c);
+            AddField("Mo&ve to folder:", _move, 420, Line());
+            AddField("C&opy to folder:", _copy, 420, Line());
+            AddField("Forwar&d to (addresses):", _forward, 420, Line()).Text = rule.ForwardTo;
+            Line().Controls.AddRange([_delete, _read, _flag, _watch]);
+            Line().Controls.AddRange([_ignore, _server, _stop]);
             (_delete.Checked, _read.Checked, _flag.Checked, _watch.Checked) = (rule.Delete, rule.MarkRead, rule.Flag, rule.Watch);
             (_ignore.Checked, _server.Checked, _stop.Checked) = (rule.Ignore, rule.DeleteFromServer, rule.StopProcessing);
+            foreach (var c in new[] { _attachment, _high, _all, _delete, _read, _flag, _watch, _ignore, _server, _stop }) c.AutoSize = true;
         }
         AddButtons("OK", center: true).Click += (_, _) => Check();
         Shown += (_, _) => { var first = filing ? (Control)_move : _name; first.Focus(); };
     }
+
+    private FlowLayoutPanel Line() => AddRow(new FlowLayoutPanel { WrapContents = false });
 
     /// <summary>A rule that can't match or does nothing is not saved.</summary>
     private void Check()

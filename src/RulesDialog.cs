@@ -23,7 +23,7 @@ public class RulesDialog : FieldDialog
         Rules = rules.Select(r => r.Clone()).ToList();
         _folders = folders;
         _addresses = addresses;
-        AddField("&Rules, in the order they run:", _list, 620);
+        AddField("&Rules, in the order they run:", _list, 760);
         AddRow(new Button { Text = "&New..." }).Click += (_, _) => Edit(-1);
         AddRow(new Button { Text = "&Change..." }).Click += (_, _) => Edit(_list.SelectedIndex);
         AddRow(new Button { Text = "Re&move" }).Click += (_, _) => Remove();
@@ -32,6 +32,8 @@ public class RulesDialog : FieldDialog
         AddRow(new Button { Text = "Move Do&wn" }).Click += (_, _) => Shift(1);
         AddRow(new Button { Text = "&Apply Now to the Folder on Screen..." }).Click += (_, _) => PickApplyNow();
         AddButtons("OK", center: true);
+        // Enter in the list changes the rule instead of pressing OK.
+        _list.PreviewKeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) e.IsInputKey = true; };
         _list.KeyDown += (_, e) =>
         {
             if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Edit(_list.SelectedIndex); }

@@ -33,7 +33,7 @@ public class BlockedSendersDialog : FieldDialog
 
     private void Add()
     {
-        using var dlg = new NameDialog("Block a Sender - Email Desk", "&Address to block, or @ and a domain to block everyone there (someone@example.com or @example.com):");
+        using var dlg = new NameDialog("Block a Sender - Email Desk", "&Address or domain to block (someone@example.com or @example.com):");
         if (dlg.ShowDialog(this) != DialogResult.OK || dlg.Value.Length == 0) return;
         // One entry is listed once, whatever its case.
         var i = Blocked.FindIndex(b => b.Equals(dlg.Value, StringComparison.OrdinalIgnoreCase));

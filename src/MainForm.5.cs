@@ -176,7 +176,7 @@ public partial class MainForm : Form
         }
     }
 
-    private async Task FinishRulesAsync(string address, RuleResult result)
+    private async Task FinishRulesAsync(string address, RuleResult result, string folder = "INBOX")
     {
         foreach ((MimeMessage original, string to) in result.Forwards)
         {
@@ -203,7 +203,7 @@ public partial class MainForm : Form
                 Log.Error(ex, "rule forward");
             }
         }
-        // This holds the UIDs already deleted from the Inbox. When several rules file the same
+        // This holds the UIDs already deleted from the folder. When several rules file the same
         // message elsewhere with a move, it is copied to every target but deleted only once.
         List<UniqueId> removed = [];
         foreach ((MimeMessage message, string target, bool move, UniqueId uid) in result.Elsewhere)
@@ -226,11 +226,11 @@ public partial class MainForm : Form
                     }
                     await ServiceFor(code.Item1).AppendAsync(code.Item2, message, false, default);
                 }
-                // The delete comes after the copy. If the copy throws, the message stays in the
-                // Inbox.
+                // The delete comes after the copy. If the copy throws, the message stays in its
+                // folder.
                 if (move && !removed.Contains(uid))
                 {
-                    await ServiceFor(address).DeleteDraftAsync("INBOX", uid, default);
+                    await ServiceFor(address).DeleteDraftAsync(folder, uid, default);
                     removed.Add(uid);
                 }
             }
@@ -290,7 +290,7 @@ public partial class MainForm : Form
             UseWaitCursor = true;
             // Rules apply only to the messages currently loaded in the list.
             RuleResult result = await RuleRunner.RunAsync(ServiceFor(current), currentFolder, _lines.Select(l => l.Uid).ToList(), applyNow, default);
-            await FinishRulesAsync(current, result);
+            await FinishRulesAsync(current, result, currentFolder);
             await LoadMessagesAsync(null, false);
             Announce($"Rules applied to {_folder.Text}: {result.Moved} moved, {result.Copied} copied, {result.Deleted} deleted"
                 + (result.Elsewhere.Count > 0 ? $", {result.Elsewhere.Count} filed to other addresses" : "") + ".");

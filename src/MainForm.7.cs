@@ -236,7 +236,7 @@ public partial class MainForm : Form
             try
             {
                 var r = await RuleRunner.RunAsync(ServiceFor(address), code, _lines.Select(x => x.Uid).ToList(), new List<MailRule> { dlg.Rule });
-                await FinishRulesAsync(address, r);
+                await FinishRulesAsync(address, r, code);
                 await LoadMessagesAsync();
                 Announce($"Rule made. {r.Moved} messages from {sel.From} were filed now; new ones will be too.");
                 return;

@@ -52,8 +52,6 @@ public class RuleEditor : FieldDialog
             AddField("Mail &from (the sender's address or name contains):", _from, 420);
             AddField("File it &in:", _move, 420);
             AddNote("The messages like it in the folder on screen are filed now, and new ones as they arrive.");
-            // Without a folder yet, the list starts on the first one, so the arrow keys go through them.
-            if (_move.SelectedIndex == 0 && _move.Items.Count > 1) _move.SelectedIndex = 1;
         }
         else
         {

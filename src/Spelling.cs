@@ -22,21 +22,28 @@ public static class Spelling
             return true;
         }
         var ignored = new HashSet<string>();
-        // Words are found in the text as it was; each change moves the words after it by the same amount.
-        int shift = 0;
-        foreach (var word in Words(box.Text, settings))
+        // Read-only while the dialogs are up: the character of the key that started a send
+        // (Ctrl+Enter) is still on its way to the box, and would type over the word selected there.
+        box.ReadOnly = true;
+        try
         {
-            int start = word.Index + shift;
-            if (ignored.Contains(word.Value) || dictionary.Check(word.Value)) continue;
-            box.Select(start, word.Length);
-            box.ScrollToCaret();
-            using var dlg = new SpellingDialog(word.Value, LineAround(box.Text, start), dictionary.Suggest(word.Value).ToList(), offerIgnoreAll);
-            var answer = dlg.ShowDialog(owner);
-            if (answer == DialogResult.Cancel) return false;
-            if (answer == DialogResult.Ignore) { if (dlg.IgnoreAll) ignored.Add(word.Value); continue; }
-            box.SelectedText = dlg.ChangeTo;
-            shift += dlg.ChangeTo.Length - word.Length;
+            // Words are found in the text as it was; each change moves the words after it by the same amount.
+            int shift = 0;
+            foreach (var word in Words(box.Text, settings))
+            {
+                int start = word.Index + shift;
+                if (ignored.Contains(word.Value) || dictionary.Check(word.Value)) continue;
+                box.Select(start, word.Length);
+                box.ScrollToCaret();
+                using var dlg = new SpellingDialog(word.Value, LineAround(box.Text, start), dictionary.Suggest(word.Value).ToList(), offerIgnoreAll);
+                var answer = dlg.ShowDialog(owner);
+                if (answer == DialogResult.Cancel) return false;
+                if (answer == DialogResult.Ignore) { if (dlg.IgnoreAll) ignored.Add(word.Value); continue; }
+                box.SelectedText = dlg.ChangeTo;
+                shift += dlg.ChangeTo.Length - word.Length;
+            }
         }
+        finally { box.ReadOnly = false; }
         box.Select(0, 0);
         ScreenReader.Speak(box, "The spelling check is done.");
         return true;

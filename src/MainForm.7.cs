@@ -226,6 +226,7 @@ public partial class MainForm : Form
         using var dlg = new RuleEditor(rule, folders, _settings.Addresses, filing);
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         _settings.Rules.Add(dlg.Rule);
+        _settings.RulesChecked = false;
         _settings.Save();
         Sounds.Play(Sound.Saved);
         // A new filing rule is run at once over the messages listed in the current folder. If that
@@ -235,7 +236,7 @@ public partial class MainForm : Form
             try
             {
                 var r = await RuleRunner.RunAsync(ServiceFor(address), code, _lines.Select(x => x.Uid).ToList(), new List<MailRule> { dlg.Rule });
-                await FinishRulesAsync(address, r);
+                await FinishRulesAsync(address, r, code);
                 await LoadMessagesAsync();
                 Announce($"Rule made. {r.Moved} messages from {sel.From} were filed now; new ones will be too.");
                 return;

@@ -87,30 +87,35 @@ public class ArrivalTests
     }
 
     [Fact]
-    public async Task RulesIgnoredAndWatchedConversationsMeetNewMail()
+    public async Task RulesBlockedSendersIgnoredAndWatchedConversationsMeetNewMail()
     {
         string moved = Unique("ArrivalMoved"), forwarded = Unique("ArrivalForwarded"), ignored = Unique("ArrivalIgnored"),
-            plain = Unique("ArrivalPlain"), watched = Unique("ArrivalWatched");
+            plain = Unique("ArrivalPlain"), watched = Unique("ArrivalWatched"), blocked = Unique("ArrivalBlocked");
+        string blocker = "blocked-" + Guid.NewGuid().ToString("N")[..8] + "@spam.example.test";
         using var form = Main(s =>
         {
             s.Rules.Add(new MailRule { SubjectContains = moved, MoveTo = RuleRunner.Code(Friend, "Trash") });
             s.Rules.Add(new MailRule { SubjectContains = forwarded, ForwardTo = Outside });
             s.IgnoredConversations.Add(MessageText.ConversationKey(ignored));
             s.WatchedConversations.Add(MessageText.ConversationKey(watched));
+            s.BlockedSenders.Add(blocker);
         });
         await Check(form, announce: false);
         foreach (var subject in new[] { moved, forwarded, ignored, plain, watched })
             await Send(Friend, subject);
-        await Until(async () => (await UnreadAtFriend()).Contains(watched));
+        await Send(Friend, blocked, blocker);
+        await Until(async () => (await UnreadAtFriend()) is var u && u.Contains(watched) && u.Contains(blocked));
         string said = await Check(form);
         Assert.DoesNotContain(moved, said);
         Assert.DoesNotContain(ignored, said);
+        Assert.DoesNotContain(blocked, said);
         Assert.Contains(forwarded, said);
         // The watched conversation comes first though its message came last.
         Assert.True(said.IndexOf(watched) >= 0 && said.IndexOf(watched) < said.IndexOf(plain), said);
         var unread = await UnreadAtFriend();
         Assert.DoesNotContain(moved, unread);
         Assert.DoesNotContain(ignored, unread);
+        Assert.DoesNotContain(blocked, unread);
         await Until(async () => (await new MailService(Account(Outside)).UnreadInboxAsync()).Any(l => l.Subject == "Fw: " + forwarded));
     }
 

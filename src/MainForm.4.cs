@@ -22,7 +22,8 @@ public partial class MainForm : Form
         // A cached task is reused even while still running. A faulted or canceled one is replaced,
         // so a failed fetch is tried again on the next open.
         if (_fetched.TryGetValue(key, out var task) && !task.IsFaulted && !task.IsCanceled) return task;
-        task = ServiceFor(a).GetAsync(f, l.Uid);
+        // Fetched without marking it read: only opening it does that (OpenAsync).
+        task = ServiceFor(a).GetAsync(f, l.Uid, markRead: false);
         // Runs only on fault. It logs the error and observes the exception, so a prefetch nobody
         // awaits still leaves a trace.
         _ = task.ContinueWith(x => Log.Info("Fetching ahead: " + x.Exception?.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);

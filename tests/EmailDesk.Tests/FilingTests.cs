@@ -1,9 +1,12 @@
+using System.Text.Json;
 using MailKit;
 
 namespace EmailDesk.Tests;
 
 /// <summary>Filing on the mail host (in folders of the test's own, since others use the same
-/// mailbox) and in Local Folders, and the settings the filing jobs keep.</summary>
+/// mailbox) and in Local Folders, and the settings the filing jobs keep. With the tests that change
+/// the data folder, since these keep files in it.</summary>
+[Collection("Identity")]
 public class FilingTests
 {
     const string Me = "me@example.test";
@@ -136,5 +139,41 @@ public class FilingTests
         Assert.Contains(LocalStore.Instance.Folders(), f => f.FullName == renamed);
         LocalStore.Instance.DeleteFolder(renamed);
         Assert.DoesNotContain(LocalStore.Instance.Folders(), f => f.FullName == renamed);
+    }
+
+    static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
+    [Fact]
+    public void OptionsSavesEverySettingItOffersAndRemindersAndSnoozesAreKept()
+    {
+        var s = new Settings();
+        using var dialog = new OptionsDialog(s);
+        dialog.Shown += (_, _) =>
+        {
+            // Every box, number and choice changed; not Start with Windows, which is the system's.
+            foreach (var c in All(dialog))
+                switch (c)
+                {
+                    case CheckBox b when !b.Text.Contains("Windows starts"): b.Checked = !b.Checked; break;
+                    case NumericUpDown n: n.Value = n.Value + n.Increment <= n.Maximum ? n.Value + n.Increment : n.Minimum; break;
+                    case ComboBox box: box.SelectedIndex = (box.SelectedIndex + 1) % box.Items.Count; break;
+                    case KeyBox k: k.Keys = Keys.Control | Keys.Alt | Keys.M; break;
+                }
+            All(dialog).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+        };
+        Assert.Equal(DialogResult.OK, dialog.ShowDialog());
+        var fresh = new Settings();
+        var same = typeof(Settings).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).Where(p => p.CanWrite && p.Name != "VoiceName" &&
+            JsonSerializer.Serialize(p.GetValue(s)) == JsonSerializer.Serialize(p.GetValue(fresh))).Select(p => p.Name);
+        // Only what the dialog doesn't offer is left as it was.
+        Assert.Empty(same.Except(["TalkMailImported", "TalkMailImportLevel", "SortBy", "SortReversed", "HideRead", "RulesChecked",
+            "VoiceRaw", "VoiceStereo", "Addresses", "LastAddress", "SkippedVersion", "Accounts", "Signature", "SignatureOnNew",
+            "SignatureOnReplies", "BlockedSenders", "Rules", "QuickReplies", "SoundPack", "ReceiptsHandled", "WatchedConversations",
+            "IgnoredConversations", "Snoozes", "CalendarView", "VoiceMicrophone", "Reminders"]));
+
+        s.Reminders.Add(new Reminder { When = DateTime.Now.AddHours(1), Address = Me, Folder = "INBOX", MessageId = "a@b", Subject = "Later" });
+        s.Snoozes.Add(new Snooze { When = DateTime.Now.AddDays(1), Address = Me, MessageId = "c@d", Subject = "Snoozed" });
+        s.Save();
+        Assert.Equal(JsonSerializer.Serialize(s), JsonSerializer.Serialize(Settings.Load()));
     }
 }

@@ -108,6 +108,19 @@ public class FilingTests
     }
 
     [Fact]
+    public async Task NewMailFromABlockedSenderGoesToTrash()
+    {
+        using var mail = Imap();
+        var sender = "blocked-" + Guid.NewGuid().ToString("N")[..8] + "@filing.example.test";
+        var message = TestData.Message(sender, "Blocked " + sender);
+        await mail.AppendAsync("INBOX", message, false);
+        Assert.Equal(1, await mail.MoveBlockedAsync([sender.ToUpperInvariant()]));
+        Assert.Null(await mail.FindByIdAsync("INBOX", message.MessageId));
+        var trash = (await mail.SpecialNameAsync(SpecialFolder.Trash, []))!;
+        await mail.DeleteAsync(trash, (await mail.FindByIdAsync(trash, message.MessageId))!.Value);
+    }
+
+    [Fact]
     public async Task FolderIsMadeRenamedAndDeletedWhileOpenThenTheInboxStillLists()
     {
         using var mail = Imap();

@@ -6,7 +6,7 @@ namespace EmailDesk;
 
 /// <summary>
 /// The program's sounds: the chosen pack's file for an event, else the Email Desk one (Sounds\&lt;event&gt;.wav
-/// beside the program), at the volume set in Options. Each plays on a worker thread, so the window never
+/// beside the program), at the volume set in Options. Each plays on a thread of its own, so the window never
 /// waits for it, and a sound that can't play (no sound card) is only logged, once.
 /// </summary>
 public static class Sounds
@@ -15,6 +15,8 @@ public static class Sounds
     static int _volume = 100;
     static string _pack = "";
     static int _failed;
+    static Thread? _last;
+    static DateTime _lastStarted;
 
     public static bool On { set => _on = value; }
     /// <summary>0 to 100.</summary>
@@ -38,7 +40,14 @@ public static class Sounds
             // Looked up here on the window's thread: SoundPacks' cache isn't made for several threads.
             var file = (pack.Length > 0 ? SoundPacks.FileFor(pack, sound) : null)
                 ?? Path.Combine(AppContext.BaseDirectory, "Sounds", sound + ".wav");
-            Task.Run(() =>
+            // A sound still playing after 10 seconds means the sound device doesn't answer (Mono's
+            // player waits for ever on an ALSA device it can't open): no more threads are given to it.
+            if (_last is { IsAlive: true } && DateTime.Now - _lastStarted > TimeSpan.FromSeconds(10))
+            {
+                Failed(new IOException("The sound device doesn't answer."));
+                return;
+            }
+            _last = new Thread(() =>
             {
                 try
                 {
@@ -47,7 +56,9 @@ public static class Sounds
                     player.PlaySync();
                 }
                 catch (Exception ex) { Failed(ex); }
-            });
+            }) { IsBackground = true };
+            _lastStarted = DateTime.Now;
+            _last.Start();
         }
         catch (Exception ex) { Failed(ex); }
     }

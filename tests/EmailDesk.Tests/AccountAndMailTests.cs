@@ -27,8 +27,8 @@ public class AccountAndMailTests
         string subject = "Read and send " + Guid.NewGuid();
         await friend.SendAsync(TestData.Message("friend@example.test", subject), saveCopy: true);
 
-        var line = (await TestData.Eventually(() => me.ListAsync("INBOX", 500), l => l.Messages.Any(m => m.Subject == subject)))
-            .Messages.Single(m => m.Subject == subject);
+        await TestData.Until(async () => (await me.ListAsync("INBOX", 500)).Messages.Any(m => m.Subject == subject));
+        var line = (await me.ListAsync("INBOX", 500)).Messages.Single(m => m.Subject == subject);
         Assert.False(line.Seen);
         var peeked = await me.GetAsync("INBOX", line.Uid, markRead: false);
         Assert.Equal(subject, peeked.Subject);

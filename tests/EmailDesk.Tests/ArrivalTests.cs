@@ -4,6 +4,8 @@ using MimeKit;
 
 namespace EmailDesk.Tests;
 
+using static TestData;
+
 /// <summary>New mail arriving, against the local mail host. Only friend@ (checked and watched) and
 /// outside@ (POP3) are used, never me@, whose mail other work relies on; every message has a
 /// subject of its own, and other mail may come and go meanwhile.</summary>
@@ -13,44 +15,14 @@ public class ArrivalTests
 
     static string Unique(string word) => word + " " + Guid.NewGuid().ToString("N")[..8];
 
-    static MailAccount Account(string email)
-    {
-        CredentialStore.Save(MailService.CredentialName(email), email, "secret");
-        return MailAccount.Guess(email);
-    }
-
     static Task Send(string to, string subject, string from = Outside) =>
         new MailService(Account(Outside)).SendAsync(TestData.Message(from, subject, to: to), default, false);
-
-    static async Task Until(Func<Task<bool>> done)
-    {
-        for (var end = DateTime.Now.AddSeconds(30); !await done(); await Task.Delay(300))
-            Assert.True(DateTime.Now < end, "timed out");
-    }
 
     static async Task<List<string>> UnreadAtFriend() =>
         (await new MailService(Account(Friend)).UnreadInboxAsync()).Select(l => l.Subject).ToList();
 
-    static object? Private(object o, string name, params object[] args)
-    {
-        const BindingFlags any = BindingFlags.NonPublic | BindingFlags.Instance;
-        return args.Length == 0 && o.GetType().GetField(name, any) is { } f
-            ? f.GetValue(o) : o.GetType().GetMethod(name, any)!.Invoke(o, args);
-    }
-
-    /// <summary>The main window, never shown, checking friend@ alone; its continuations run on the
-    /// thread pool, as there is no message loop here.</summary>
-    static MainForm Main(Action<Settings> set)
-    {
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        var form = new MainForm();
-        var s = (Settings)Private(form, "_settings")!;
-        s.Addresses.Clear();
-        s.Addresses.Add(Friend);
-        s.Accounts.Add(Account(Friend));
-        set(s);
-        return form;
-    }
+    /// <summary>The main window checking friend@ alone.</summary>
+    static MainForm Main(Action<Settings> set) => MainWindow(Friend, set);
 
     static async Task<string> Check(MainForm form, bool announce = true)
     {
@@ -170,7 +142,7 @@ public class ArrivalTests
         // again needs the window in front, which Mono only knows of under a window manager.)
         using var form = new Unstarted();
         void Press(int id) => typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(form, [Message.Create(form.Handle, 0x0312, (IntPtr)id, IntPtr.Zero)]);
+            .Invoke(form, [System.Windows.Forms.Message.Create(form.Handle, 0x0312, (IntPtr)id, IntPtr.Zero)]);
         Press(21575);
         Assert.False(form.Visible);
         Press(21576);

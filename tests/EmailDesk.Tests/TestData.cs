@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using MimeKit;
 
@@ -19,13 +20,33 @@ internal static class TestData
         return MailAccount.Guess(address);
     }
 
-    /// <summary>Asks again for up to 20 seconds, for mail the mail host is still delivering.</summary>
-    public static async Task<T> Eventually<T>(Func<Task<T>> ask, Func<T, bool> done)
+    /// <summary>Asks again for up to 30 seconds, for mail the mail host is still delivering.</summary>
+    public static async Task Until(Func<Task<bool>> done)
     {
-        var until = DateTime.Now.AddSeconds(20);
-        T answer;
-        while (!done(answer = await ask()) && DateTime.Now < until) await Task.Delay(300);
-        return answer;
+        for (var end = DateTime.Now.AddSeconds(30); !await done(); await Task.Delay(300))
+            Assert.True(DateTime.Now < end, "timed out");
+    }
+
+    /// <summary>A private field's value, or what a private method returns.</summary>
+    public static object? Private(object o, string name, params object?[] args)
+    {
+        const BindingFlags any = BindingFlags.NonPublic | BindingFlags.Instance;
+        return args.Length == 0 && o.GetType().GetField(name, any) is { } f
+            ? f.GetValue(o) : o.GetType().GetMethod(name, any)!.Invoke(o, args);
+    }
+
+    /// <summary>The main window, never shown, with the given address alone; its continuations run on
+    /// the thread pool, as there is no message loop here.</summary>
+    public static MainForm MainWindow(string address, Action<Settings> set)
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        var form = new MainForm();
+        var s = (Settings)Private(form, "_settings")!;
+        s.Addresses.Clear();
+        s.Addresses.Add(address);
+        s.Accounts.Add(Account(address));
+        set(s);
+        return form;
     }
 
     public static MimeMessage Message(string from, string subject, string body = "Hello", string to = "me@example.test")

@@ -1,0 +1,44 @@
+using MimeKit;
+
+namespace EmailDesk.Tests;
+
+using static TestData;
+
+/// <summary>Replies and forwards as the main window opens them: what the message says and how it is threaded.</summary>
+public class ComposeTests
+{
+    const string Me = "me@example.test";
+
+    static (string Body, MimeMessage Built) Opened()
+    {
+        var compose = Application.OpenForms.OfType<ComposeForm>().Last();
+        try
+        {
+            var body = ((TextBox)Private(compose, "_body")!).Text;
+            // Built as a draft is, so a forward with no one in To yet is built too.
+            return (body, (MimeMessage)Private(compose, "BuildMessage", false, null)!);
+        }
+        finally { compose.Close(); compose.Dispose(); }
+    }
+
+    [Fact]
+    public void ReplyAndForwardCarryQuickTextSignatureAndThreading()
+    {
+        using var main = MainWindow(Me, s => { s.Signature = "Sam at the desk"; s.SignatureOnReplies = true; });
+        var original = Message("friend@example.test", "Plans for Friday", "Shall we meet?");
+        original.References.Add("<earlier@example.test>");
+
+        main.Reply(Me, original, false, "Yes, see you then.");
+        var (body, reply) = Opened();
+        Assert.StartsWith("Yes, see you then.", body);
+        // The signature sits above the quoted original.
+        Assert.True(body.IndexOf("-- \r\nSam at the desk") is var sig and > 0 && sig < body.IndexOf("----- Original Message -----"), body);
+        Assert.Equal(("Re: Plans for Friday", original.MessageId), (reply.Subject, reply.InReplyTo));
+        Assert.Equal(["earlier@example.test", original.MessageId!], reply.References);
+
+        main.Forward(Me, original);
+        var (_, forward) = Opened();
+        Assert.Equal("Fw: Plans for Friday", forward.Subject);
+        Assert.Contains(original.MessageId, forward.References);
+    }
+}

@@ -61,6 +61,8 @@ public class SignaturesDialog : FieldDialog
                 box.Text = texts[current] ?? texts[""] ?? "";
             }
         }
+        // Chosen before the handler is attached, so the empty box isn't first saved over the shared text.
+        which.SelectedIndex = 0; Show();
         // Saving first files the typed text under the entry being left, before current moves to
         // the new one.
         which.SelectedIndexChanged += (_, _) => { Save_(); Show(); };
@@ -71,7 +73,6 @@ public class SignaturesDialog : FieldDialog
             // it is next saved.
             if (!useOwn.Checked) box.Text = texts[""] ?? "";
         };
-        which.SelectedIndex = 0; Show();
         AddButtons("OK", true);
         FormClosing += (_, _) =>
         {

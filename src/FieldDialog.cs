@@ -147,7 +147,7 @@ public class FieldDialog : Form
         var screen = Screen.FromControl(this).WorkingArea;
         int below = Controls.OfType<Control>().Where(c => c != _column && c.Dock == DockStyle.Bottom).Sum(c => c.PreferredSize.Height);
         ClientSize = new Size(Math.Min(want.Width + SystemInformation.VerticalScrollBarWidth + 20, screen.Width * 9 / 10),
-            Math.Min(want.Height + below, screen.Height * 9 / 10));
+            Math.Min(want.Height + below + 8, screen.Height * 9 / 10));
         // A problem said by Fail wraps to the dialog's width.
         _problem.MaximumSize = new Size(ClientSize.Width, 0);
     }

@@ -19,6 +19,8 @@ public class OutboxDialog : FieldDialog
         AddRow(new Button { Text = "&Send Now" }).Click += async (_, _) => await SendNow();
         AddRow(new Button { Text = "&Take Out (don't send)" }).Click += (_, _) => TakeOut();
         AddButtons("Close", center: false);
+        // Enter is the list's own key here, not the dialog's OK.
+        _list.PreviewKeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) e.IsInputKey = true; };
         _list.KeyDown += async (_, e) =>
         {
             // SuppressKeyPress stops Enter or Delete from also acting on the list or the dialog.
@@ -78,6 +80,8 @@ public class QuickRepliesDialog : FieldDialog
         AddRow(new Button { Text = "&Change..." }).Click += (_, _) => Edit(_list.SelectedIndex);
         AddRow(new Button { Text = "&Remove" }).Click += (_, _) => Remove();
         AddButtons("OK", center: true);
+        // Enter is the list's own key here, not the dialog's OK.
+        _list.PreviewKeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) e.IsInputKey = true; };
         _list.KeyDown += (_, e) =>
         {
             if (e.KeyCode == Keys.Delete) { e.SuppressKeyPress = true; Remove(); }

@@ -268,8 +268,6 @@ public partial class MainForm : Form
         using var dlg = new BlockedSendersDialog(_settings.BlockedSenders);
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         _settings.BlockedSenders = dlg.Blocked;
-        // A blocked domain is looked over again, with the rules, at the next start.
-        _settings.RulesChecked = false;
         _settings.Save();
         Announce(dlg.Blocked.Count == 0 ? "Nobody is blocked."
             : $"{dlg.Blocked.Count} blocked. Their new mail goes straight to Deleted Items.");

@@ -275,8 +275,6 @@ public partial class MainForm : Form
         }
         // The rules are saved before applying, so they are kept even if applying fails.
         _settings.Rules = dialog.Rules;
-        // Changed rules are looked over again at the next start.
-        _settings.RulesChecked = false;
         _settings.Save();
         Sounds.Play(Sound.Saved);
         List<MailRule>? applyNow = dialog.ApplyNow;

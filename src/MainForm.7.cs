@@ -226,7 +226,6 @@ public partial class MainForm : Form
         using var dlg = new RuleEditor(rule, folders, _settings.Addresses, filing);
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         _settings.Rules.Add(dlg.Rule);
-        _settings.RulesChecked = false;
         _settings.Save();
         Sounds.Play(Sound.Saved);
         // A new filing rule is run at once over the messages listed in the current folder. If that

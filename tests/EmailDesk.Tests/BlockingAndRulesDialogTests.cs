@@ -73,8 +73,7 @@ public class BlockingAndRulesDialogTests
     [Fact]
     public async Task RulesMoveFlagAndForwardImapMail()
     {
-        CredentialStore.Save(MailService.CredentialName("me@example.test"), "me@example.test", "secret");
-        using var svc = new MailService(MailAccount.Guess("me@example.test"));
+        using var svc = new MailService(TestData.Account("me@example.test"));
         var tag = Guid.NewGuid().ToString("N")[..8];
         var folder = (await svc.CreateFolderAsync("Rules " + tag))!;
         var filed = (await svc.CreateFolderAsync("Rules " + tag + " filed"))!;

@@ -11,11 +11,7 @@ public class FilingTests
 {
     const string Me = "me@example.test";
 
-    static MailService Imap()
-    {
-        CredentialStore.Save(MailService.CredentialName(Me), Me, "secret");
-        return new MailService(MailAccount.Guess(Me));
-    }
+    static MailService Imap() => new(TestData.Account(Me));
 
     /// <summary>A new folder of the test's own holding messages with these subjects.</summary>
     static async Task<(string Folder, List<string> Subjects)> FolderWithAsync(MailService mail, params string[] names)

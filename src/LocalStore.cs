@@ -319,6 +319,8 @@ public sealed class LocalStore
                 a.PopDownloaded[uid] = when = DateTime.Now;
                 if (!a.LeaveOnServer) { remove.Add(i); continue; }
             }
+            // Mail a rule deleted from the server since the last download is found by its Message-ID.
+            else if (a.PopRemove.Count > 0 && a.PopRemove.Contains(((await pop.GetMessageHeadersAsync(i, cancel))[MimeKit.HeaderId.MessageId] ?? "").Trim('<', '>', ' '))) remove.Add(i);
             // The age is measured from when this program downloaded the message, not from the
             // message's own date.
             if (a.LeaveOnServer && a.RemoveAfterDays > 0 && when < DateTime.Now.AddDays(-a.RemoveAfterDays)) remove.Add(i);
@@ -332,8 +334,9 @@ public sealed class LocalStore
         // The true argument sends QUIT, which commits the deletions above. Cancelling before this
         // point leaves the server unchanged.
         await pop.DisconnectAsync(true, cancel);
-        // Settings are saved only when something changed, so PopDownloaded survives restarts.
-        if (got.Count > 0 || remove.Count > 0) s.Save();
+        // Settings are saved only when something changed, so PopDownloaded survives restarts. What
+        // rules marked for removal has been looked for on the server now, found or not.
+        if (got.Count > 0 || remove.Count > 0 || a.PopRemove.Count > 0) { a.PopRemove.Clear(); s.Save(); }
         return got;
     }
 

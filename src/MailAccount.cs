@@ -42,6 +42,8 @@ public class MailAccount
     public string ReplyTo { get; set; } = "";
     public bool LeaveOnServer { get; set; } = true;
     public Dictionary<string, DateTime> PopDownloaded { get; set; } = new();
+    /// <summary>Message-IDs of downloaded mail that a rule deleted from the server: removed there at the next download.</summary>
+    public List<string> PopRemove { get; set; } = new();
 
     public bool Pop3 { get; set; }
     public int RemoveAfterDays { get; set; }

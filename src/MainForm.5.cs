@@ -239,6 +239,18 @@ public partial class MainForm : Form
                 Log.Error(ex, "rule filing to another address");
             }
         }
+        // Conversations are watched or ignored as Message, Watch Conversation leaves them, and each
+        // POP3 address looks for the mail deleted from the server at its next download.
+        foreach ((string key, bool ignore) in result.Conversations.Where(c => c.Key.Length > 0))
+        {
+            (List<string> list, List<string> other) = ignore
+                ? (_settings.IgnoredConversations, _settings.WatchedConversations)
+                : (_settings.WatchedConversations, _settings.IgnoredConversations);
+            if (!list.Contains(key)) list.Add(key);
+            other.Remove(key);
+        }
+        foreach (MailAccount account in _settings.Accounts.Where(a => a.Pop3)) account.PopRemove.AddRange(result.FromServer);
+        if (result.Conversations.Count + result.FromServer.Count > 0) _settings.Save();
         if (result.Moved + result.Copied + result.Deleted + result.Elsewhere.Count > 0)
         {
             Log.Info($"{address}: rules moved {result.Moved}, copied {result.Copied}, deleted {result.Deleted}, filed elsewhere {result.Elsewhere.Count}");

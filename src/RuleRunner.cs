@@ -56,11 +56,14 @@ public static class RuleRunner
                 catch (Exception e) { Log.Error(e, "local rule"); }
             if (hits.Count == 0) continue;
             // Flags are set while the hits are still in the Inbox, before any copy or move.
-            if (r.MarkRead) store.SetFlags("Inbox", hits, MessageFlags.Seen, true);
+            // Ignored conversations are marked read, as the new-mail check marks them.
+            if (r.MarkRead || r.Ignore) store.SetFlags("Inbox", hits, MessageFlags.Seen, true);
             if (r.Flag) store.SetFlags("Inbox", hits, MessageFlags.Flagged, true);
             foreach (var u in hits)
             {
                 var m = store.Get("Inbox", u, false)!;
+                if (r.Watch || r.Ignore) result.Conversations.Add((MessageText.ConversationKey(m.Subject), r.Ignore));
+                if (r.DeleteFromServer && m.MessageId is { } id) result.FromServer.Add(id);
                 if (r.ForwardTo.Length > 0) result.Forwards.Add((m, r.ForwardTo));
                 if (r.CopyTo.Length > 0 && !r.CopyTo.StartsWith("local:", StringComparison.Ordinal)) result.Elsewhere.Add((m, r.CopyTo, false, u));
                 // Delete wins over a move, so a deleted message is never also handed back to be
@@ -170,14 +173,16 @@ public static class RuleRunner
                     if (matches.Count == 0) continue;    // none of these really match, so nothing to do
                 }
                 // Flags go on before the copy or move, since IMAP copies carry a message's flags.
-                if (rule.MarkRead) await folder.AddFlagsAsync(matches, MessageFlags.Seen, true, cancel);
+                if (rule.MarkRead || rule.Ignore) await folder.AddFlagsAsync(matches, MessageFlags.Seen, true, cancel);
                 if (rule.Flag) await folder.AddFlagsAsync(matches, MessageFlags.Flagged, true, cancel);
                 // Forwarding and filing to a local folder or another account need the
-                // message itself, handed back to the caller to deliver.
-                if (rule.ForwardTo.Length > 0 || IsElsewhere(rule.CopyTo) || IsElsewhere(rule.MoveTo))
+                // message itself, handed back to the caller to deliver; watching and ignoring, its
+                // subject.
+                if (rule.ForwardTo.Length > 0 || IsElsewhere(rule.CopyTo) || IsElsewhere(rule.MoveTo) || rule.Watch || rule.Ignore)
                     foreach (var u in matches)
                     {
                         var m = await folder.GetMessageAsync(u, cancel);
+                        if (rule.Watch || rule.Ignore) result.Conversations.Add((MessageText.ConversationKey(m.Subject), rule.Ignore));
                         if (rule.ForwardTo.Length > 0) result.Forwards.Add((m, rule.ForwardTo));
                         if (IsElsewhere(rule.CopyTo)) result.Elsewhere.Add((m, rule.CopyTo, false, u));
                         if (IsElsewhere(rule.MoveTo) && !rule.Delete) result.Elsewhere.Add((m, rule.MoveTo, true, u));
@@ -191,11 +196,11 @@ public static class RuleRunner
                     result.Copied += matches.Count;
                     result.FiledTo.Add(MessageText.FolderName(copyTo));
                 }
-                if (rule.Delete)
+                if (rule.Delete || rule.DeleteFromServer)
                 {
-                    var trash = await DeletedItemsAsync();
-                    // If there's no trash, or this folder is the trash, the hits are flagged
-                    // Deleted and expunged by UID instead.
+                    var trash = rule.DeleteFromServer ? null : await DeletedItemsAsync();
+                    // If there's no trash, this folder is the trash or the rule deletes from the
+                    // server, the hits are flagged Deleted and expunged by UID instead.
                     if (trash is not null && trash.FullName != folder.FullName) await folder.MoveToAsync(matches, trash, cancel);
                     else { await folder.AddFlagsAsync(matches, MessageFlags.Deleted, true, cancel); await folder.ExpungeAsync(matches, cancel); }
                     foreach (var u in matches) remaining.Remove(u);

@@ -135,6 +135,35 @@ public class ArrivalTests
         Assert.Contains(LocalStore.Instance.List(LocalStore.Inbox, int.MaxValue).Page, l => l.Subject == taken);
     }
 
+    [Theory]
+    [InlineData(Friend, false)]
+    [InlineData(Outside, true)]
+    public async Task RulesWatchIgnoreAndDeleteFromTheServer(string address, bool pop3)
+    {
+        string watched = Unique("RuleWatched"), ignored = Unique("RuleIgnored"), gone = Unique("RuleGone");
+        using var form = MainWindow(address, s =>
+        {
+            (s.Account(address)!.Pop3, s.Account(address)!.ImapPort) = (pop3, pop3 ? 995 : 993);
+            s.Rules.Add(new MailRule { SubjectContains = watched, Watch = true });
+            s.Rules.Add(new MailRule { SubjectContains = ignored, Ignore = true });
+            s.Rules.Add(new MailRule { SubjectContains = gone, DeleteFromServer = true });
+        });
+        await Check(form, announce: false);
+        foreach (var subject in new[] { ignored, gone, watched })
+            await Send(address, subject);
+        await Until(async () => new[] { ignored, gone, watched }.All((pop3 ? (await OnServer()).Values.ToList() : await UnreadAtFriend()).Contains));
+        string said = await Check(form);
+        Assert.Matches("Watched conversation\\. From [^:]*: " + watched, said);
+        Assert.DoesNotContain(ignored, said);
+        var unread = (await form.ServiceFor(address).UnreadInboxAsync()).Select(l => l.Subject).ToList();
+        Assert.Contains(watched, unread);
+        Assert.DoesNotContain(ignored, unread);
+        // POP3 mail goes from the server at the next download; IMAP mail at once, and not to Trash.
+        await Check(form);
+        if (pop3) Assert.DoesNotContain(gone, (await OnServer()).Values);
+        else Assert.Empty(await new MailService(Account(Friend)).SearchAsync(gone, ["INBOX", "Trash"]));
+    }
+
     [Fact]
     public void HotKeyMessageBringsTheWindowBack()
     {

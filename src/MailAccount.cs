@@ -33,7 +33,7 @@ public class MailAccount
     }
 
     public string Email { get; set; } = "";
-    public string DisplayName { get; set; } = "NordaTia";
+    public string DisplayName { get; set; } = "";
     public string UserName { get; set; } = "";
     public string ImapHost { get; set; } = "";
     public int ImapPort { get; set; } = 993;

@@ -416,7 +416,7 @@ public partial class MainForm : Form
     private bool _sendingDue;
 
     public IReadOnlyList<string> Addresses => _settings.Addresses;
-    public string DisplayName(string address) => _settings.Account(address)?.DisplayName is { Length: > 0 } d ? d : "Jordan Avery";
+    public string DisplayName(string address) => _settings.Account(address)?.DisplayName ?? "";
     public Settings Settings => _settings;
 
     public MailService ServiceFor(string address)

@@ -67,7 +67,7 @@ public static class TalkMailImport
                 {
                     Email = email,
                     UserName = Str(a, "UserName") is { Length: > 0 } u ? u : email,
-                    DisplayName = Str(a, "DisplayName") is { Length: > 0 } d ? d : "Sam Reed",
+                    DisplayName = Str(a, "DisplayName"),
                     ImapHost = Str(a, "ImapHost"),
                     ImapPort = Int(a, "ImapPort", 993),
                     SmtpHost = Str(a, "SmtpHost"),

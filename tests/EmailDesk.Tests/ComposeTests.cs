@@ -35,6 +35,8 @@ public class ComposeTests
         Assert.True(body.IndexOf("-- \r\nSam at the desk") is var sig and > 0 && sig < body.IndexOf("----- Original Message -----"), body);
         Assert.Equal(("Re: Plans for Friday", original.MessageId), (reply.Subject, reply.InReplyTo));
         Assert.Equal(["earlier@example.test", original.MessageId!], reply.References);
+        // An address with no name goes out under the address alone.
+        Assert.Equal(Me, reply.From.ToString());
 
         main.Forward(Me, original);
         var (_, forward) = Opened();

@@ -46,6 +46,7 @@ public class ImportTests
             Assert.Equal(["someone@outlook.com (Microsoft sign-in isn't in Email Desk yet)",
                 "friend@example.test (TalkMail has no saved password for it; add it with File, Add an Address)"], first.Skipped);
             Assert.Equal("secret", CredentialStore.Read(MailService.CredentialName("me@example.test")));
+            Assert.Empty(s.Accounts[0].DisplayName);
 
             var second = TalkMailImport.Run(s);
             Assert.Empty(second.Added);

@@ -62,7 +62,7 @@ public class AddAddressDialog : FieldDialog
                 "Open the POP settings for this server: which mailbox protocol it uses and which port, and what to do with mail after it is downloaded."
         };
         box.Controls.Add(where);
-        where.Click += (_, _) =>
+        where.LinkClicked += (_, _) =>
         {
             // Index 1 of the type list is POP throughout this dialog: the saved Pop3 flag reads
             // the same index.

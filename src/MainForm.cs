@@ -14,7 +14,7 @@ public partial class MainForm : Form
         "Ctrl+Q: mark as read. Ctrl+U: mark as unread. F5: check for new mail now. Ctrl+I: go to the Inbox. Ctrl+Tab: next address. F6: say the status.\r\n" +
         "In a message: Ctrl+R reply, Ctrl+Shift+R reply all, Ctrl+F forward, Alt+A save attachments, Delete, Escape closes. Messages show as web pages with their own formatting (read them in the screen reader's browse mode; Enter on a link opens it). Alt+T switches to plain text, Alt+P back to the web page; File, Options sets which one opens first.\r\n" +
         "Writing: Ctrl+Enter or Alt+S sends; if Wait before sending mail is on in File, Options, Ctrl+Z in the main window brings it back during the wait you chose there. Ctrl+Alt+Enter sends straight away with no wait. Ctrl+S saves it in Drafts (Enter on a message in Drafts opens it to finish). F7 checks the spelling. Alt+O opens the address book, and names from it complete in To, Cc and Bcc. Alt+A attaches a file. Escape asks whether to save it in Drafts.\r\n" +
-        "Ctrl+E: find messages by words in the subject, sender or text, in this folder or every folder. Ctrl+Shift+B: address book. Ctrl+Shift+A: add the sender to the address book. Ctrl+Shift+K: block the sender. Ctrl+Shift+L: unsubscribe from a mailing.\r\n" +
+        "Ctrl+E: find messages by words in the subject, sender or text, in this folder or every folder. Ctrl+Shift+B: address book. Ctrl+Shift+C: add the sender to the address book. Ctrl+Shift+K: block the sender. Ctrl+Shift+L: unsubscribe from a mailing.\r\n" +
         "New mail plays a sound and says who it's from (File, Options to change that or how often it checks). File, Signatures sets your signature, for every address or one address at a time. File, Add an Address works with any email address; File, Import from TalkMail brings in TalkMail's accounts.\r\n" +
         "More keys: Ctrl+1 mail, Ctrl+2 calendar, Ctrl+3 address book. Ctrl+Shift+Y, T or D accepts, tentatively accepts or declines a meeting request (in the list or an open message). Ctrl+Shift+1 to 5 sort by date, sender, subject, unread first or size; Ctrl+Shift+6 reverses; Ctrl+Shift+U shows only unread. Ctrl+Shift+A marks all read, Ctrl+T marks the conversation read, Ctrl+Shift+N goes to the next unread, Ctrl+Shift+G flags, Ctrl+J junk, Ctrl+Shift+Z snooze, Ctrl+Shift+M remind me later, Ctrl+Shift+W watches and Ctrl+Shift+X ignores a conversation. Ctrl+Shift+I all Inboxes, Ctrl+Y go to a folder, F2 renames the folder, Ctrl+F5 reloads it, Shift+F6 says every address's unread count. Ctrl+P prints, Alt+Enter shows message details, Ctrl+S saves a message to a file. In a message you write: Ctrl+Shift+V records a voice message, Ctrl+Shift+Enter sends later, Alt+Q a quick reply. Ctrl+Shift+E (File, Options) hides and shows Email Desk from any program.";
 
@@ -416,7 +416,7 @@ public partial class MainForm : Form
     private bool _sendingDue;
 
     public IReadOnlyList<string> Addresses => _settings.Addresses;
-    public string DisplayName(string address) => _settings.Account(address)?.DisplayName is { Length: > 0 } d ? d : "Jordan Avery";
+    public string DisplayName(string address) => _settings.Account(address)?.DisplayName ?? "";
     public Settings Settings => _settings;
 
     public MailService ServiceFor(string address)

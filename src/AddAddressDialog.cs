@@ -62,7 +62,11 @@ public class AddAddressDialog : FieldDialog
                 "Open the POP settings for this server: which mailbox protocol it uses and which port, and what to do with mail after it is downloaded."
         };
         box.Controls.Add(where);
-        where.LinkClicked += (_, _) =>
+        // Enter or Space on the focused link opens POP Settings, as a click does, instead of pressing Next.
+        where.PreviewKeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) e.IsInputKey = true; };
+        where.KeyDown += (_, e) => { if (e.KeyCode is Keys.Enter or Keys.Space) { e.SuppressKeyPress = true; OpenPop(); } };
+        where.LinkClicked += (_, _) => OpenPop();
+        void OpenPop()
         {
             // Index 1 of the type list is POP throughout this dialog: the saved Pop3 flag reads
             // the same index.
@@ -76,7 +80,7 @@ public class AddAddressDialog : FieldDialog
                     "use it when the server has nothing else, or when it doesn't have your folders and you only 'send and receive' to one place.\r\n\r\n" +
                     "Choose SMTP Only to set up a server that is only for sending, such as Microsoft 365's smtp.office365.com, where IMAP is the way to read at all.")
                 .ShowDialog(this);
-        };
+        }
 
         _type.SelectedIndexChanged += (_, _) => SetType();
         _address.Leave += (_, _) => FillServers();

@@ -233,7 +233,7 @@ public partial class MainForm
         receipt.To.AddRange(report);
         receipt.Subject = "Read: " + m.Subject;
         receipt.Body = new TextPart("plain") { Text =
-            $"Your message\r\n\r\n  To: {DisplayName(accountAddress)}\r\n  Subject: {m.Subject}\r\n  Sent: {m.Date.LocalDateTime:f}\r\n\r\nwas read on {DateTime.Now:f}.\r\n" };
+            $"Your message\r\n\r\n  To: {(DisplayName(accountAddress) is { Length: > 0 } name ? name : accountAddress)}\r\n  Subject: {m.Subject}\r\n  Sent: {m.Date.LocalDateTime:f}\r\n\r\nwas read on {DateTime.Now:f}.\r\n" };
         try
         {
             await ServiceFor(accountAddress).SendAsync(receipt);

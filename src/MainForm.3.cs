@@ -159,9 +159,20 @@ public partial class MainForm : Form
         }
     }
 
+    // The address that Change and Remove act on: with Local Folders chosen, the POP3 address whose
+    // mail comes there, asked for when there are several; null when there is none.
+    private string? ChosenAddress()
+    {
+        if (CurrentAddress != LocalStore.Name) return CurrentAddress;
+        var pop = _settings.Addresses.Where(a => _settings.Account(a)?.Pop3 == true).ToList();
+        if (pop.Count < 2) return pop.FirstOrDefault();
+        int i = ChooseDialog.Choose(this, "Choose an Address - Email Desk", "&Address:", pop);
+        return i < 0 ? null : pop[i];
+    }
+
     private Task RemoveAddressAsync()
     {
-        string? address = CurrentAddress;
+        string? address = ChosenAddress();
         if (address is null)
             return Task.CompletedTask;
         // The default button is No, so pressing Enter keeps the account.
@@ -188,7 +199,7 @@ public partial class MainForm : Form
 
     private async Task ChangeAddressAsync()
     {
-        string? address = CurrentAddress;
+        string? address = ChosenAddress();
         if (address is null)
             return;
         using AddAddressDialog dlg = new(_settings.Account(address) ?? MailAccount.Guess(address));

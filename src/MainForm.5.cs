@@ -183,7 +183,9 @@ public partial class MainForm : Form
             try
             {
                 MimeMessage forward = new();
-                forward.From.Add(new MailboxAddress(DisplayName(address), address));
+                // Mail in Local Folders goes out from the address a reply to it would use.
+                string from = SendingAddress(address, original);
+                forward.From.Add(new MailboxAddress(DisplayName(from), from));
                 // An unparsable or empty forward address skips just this forward. A failed send is
                 // logged and the loop goes on.
                 if (!ComposeForm.ParseList(to, forward.To) || forward.To.Count == 0)
@@ -196,7 +198,7 @@ public partial class MainForm : Form
                 // The original travels whole as an attached message.
                 body.Add(new MessagePart { Message = original });
                 forward.Body = body;
-                await ServiceFor(address).SendAsync(forward, default, false);
+                await ServiceFor(from).SendAsync(forward, default, false);
             }
             catch (Exception ex)
             {

@@ -51,7 +51,9 @@ public static class RuleRunner
                     using var ms = new MemoryStream();
                     // The size test uses the length of the whole serialized message.
                     m.WriteTo(ms);
-                    if (r.Matches(m, address, ms.Length)) hits.Add(u);
+                    // Mail addressed to the rule's own address, in its To or Cc, counts as that address's mail.
+                    var owner = m.To.Mailboxes.Concat(m.Cc.Mailboxes).Any(x => x.Address.Equals(r.AccountId, StringComparison.OrdinalIgnoreCase)) ? r.AccountId : address;
+                    if (r.Matches(m, owner, ms.Length)) hits.Add(u);
                 }
                 catch (Exception e) { Log.Error(e, "local rule"); }
             if (hits.Count == 0) continue;

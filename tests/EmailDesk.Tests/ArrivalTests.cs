@@ -165,6 +165,23 @@ public class ArrivalTests
     }
 
     [Fact]
+    public async Task RuleForAPop3AddressForwardsItsMail()
+    {
+        string subject = Unique("RulePopForward");
+        using var form = MainWindow(Outside, s =>
+        {
+            (s.Account(Outside)!.Pop3, s.Account(Outside)!.ImapPort) = (true, 995);
+            s.Rules.Add(new MailRule { AccountId = Outside, SubjectContains = subject, ForwardTo = Friend });
+        });
+        await Check(form, announce: false);
+        await Send(Outside, subject, Friend);
+        await Until(async () => (await OnServer()).ContainsValue(subject));
+        await Check(form);
+        using var friend = new MailService(Account(Friend));
+        await Until(async () => (await friend.UnreadInboxAsync()).Any(l => l.Subject == "Fw: " + subject));
+    }
+
+    [Fact]
     public void HotKeyMessageBringsTheWindowBack()
     {
         // Mono has no RegisterHotKey, so the message Windows would send is sent here. (Hiding

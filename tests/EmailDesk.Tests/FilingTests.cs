@@ -184,5 +184,7 @@ public class FilingTests
         s.Snoozes.Add(new Snooze { When = DateTime.Now.AddDays(1), Address = Me, MessageId = "c@d", Subject = "Snoozed" });
         s.Save();
         Assert.Equal(JsonSerializer.Serialize(s), JsonSerializer.Serialize(Settings.Load()));
+        // Later tests' windows load the run's settings, so they are left as a new user's.
+        new Settings().Save();
     }
 }

@@ -300,9 +300,9 @@ public sealed class LocalStore
     {
         var got = new List<MailKit.UniqueId>();
         using var pop = new MailKit.Net.Pop3.Pop3Client { Timeout = 120_000 };
-        // Port 995 means TLS from the start. Any other port uses STARTTLS when the server offers
-        // it.
-        await pop.ConnectAsync(a.ImapHost, a.ImapPort, a.ImapPort == 995 ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable, cancel);
+        // Port 995 means TLS from the start. Any other port needs STARTTLS, so the password is
+        // never sent unencrypted.
+        await pop.ConnectAsync(a.ImapHost, a.ImapPort, MailService.Security(a.ImapPort), cancel);
         await pop.AuthenticateAsync(a.Login, CredentialStore.Read(MailService.CredentialName(a.Email)) ?? "", cancel);
 
         // Without UIDL the keys are "n0", "n1" and so on. They name positions on the server, not

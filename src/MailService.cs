@@ -158,9 +158,9 @@ public sealed class MailService : IDisposable
         if (a.Pop3)
         {
             using var pop = new Pop3Client { Timeout = 30000 };
-            // The POP3 server is stored in the ImapHost and ImapPort fields. Off port 995 it uses
-            // STARTTLS only when the server offers it, so a server without it is still reached.
-            try { await pop.ConnectAsync(a.ImapHost, a.ImapPort, a.ImapPort == 995 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable, cancel); }
+            // The POP3 server is stored in the ImapHost and ImapPort fields. Off port 995 it needs
+            // STARTTLS, as IMAP does, so the password never goes out unencrypted.
+            try { await pop.ConnectAsync(a.ImapHost, a.ImapPort, Security(a.ImapPort), cancel); }
             catch (Exception e) when (e is not OperationCanceledException) { throw new IOException($"Couldn't reach the incoming (POP3) server {a.ImapHost}: {e.Message}", e); }
             // Sign-in errors pass through as they are. Only failures to connect are rewrapped as
             // IOException naming the server.

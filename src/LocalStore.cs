@@ -331,6 +331,14 @@ public sealed class LocalStore
         // Keys are dropped for messages gone from the server or deleted this session, so the
         // download record does not keep growing.
         foreach (var k in a.PopDownloaded.Keys.Where(k => !onServer.Contains(k) || remove.Contains(uids.IndexOf(k))).ToList()) a.PopDownloaded.Remove(k);
+        // Without UIDL the messages kept close up behind the ones deleted, so their keys move down
+        // to the positions they have at the next download.
+        if (!pop.Capabilities.HasFlag(MailKit.Net.Pop3.Pop3Capabilities.UIDL) && remove.Count > 0)
+        {
+            var kept = uids.Where(a.PopDownloaded.ContainsKey).Select(k => a.PopDownloaded[k]).ToList();
+            a.PopDownloaded.Clear();
+            for (var i = 0; i < kept.Count; i++) a.PopDownloaded["n" + i] = kept[i];
+        }
         // The true argument sends QUIT, which commits the deletions above. Cancelling before this
         // point leaves the server unchanged.
         await pop.DisconnectAsync(true, cancel);

@@ -35,10 +35,12 @@ public partial class MainForm : Form
 
             foreach (var entry in zip.Entries)
             {
-                // Skips entries whose path contains ".." and folder entries, which have an empty
-                // Name. Everything else is written under Settings.Dir at the same relative path.
+                // Skips entries whose path contains ".." or is rooted, so would land outside
+                // Settings.Dir, and folder entries, which have an empty Name. Everything else is
+                // written under Settings.Dir at the same relative path.
                 if (entry.FullName.Contains("..") || entry.Name.Length == 0) continue;
-                var dest = Path.Combine(Settings.Dir, entry.FullName.Replace('/', Path.DirectorySeparatorChar));
+                var dest = Path.GetFullPath(Path.Combine(Settings.Dir, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
+                if (!dest.StartsWith(Path.GetFullPath(Settings.Dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal)) continue;
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                 // Existing files with the same name are overwritten.
                 entry.ExtractToFile(dest, true);

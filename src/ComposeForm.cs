@@ -37,12 +37,13 @@ namespace EmailDesk
             Font = SystemFonts.MessageBoxFont ?? Font; Size = new(820, 660); StartPosition = FormStartPosition.CenterScreen; KeyPreview = true;
 
             foreach (var address in main.Addresses) _from.Items.Add(address);
-            // When from isn't one of the addresses, the first one is used. With no addresses at
-            // all nothing is selected, and BuildMessage then refuses.
-            _from.SelectedItem = main.Addresses.Contains(from) ? from : main.Addresses.FirstOrDefault();
+            // From is matched without regard to case; when it isn't one of the addresses, the first
+            // one is used, and its signature goes in. With no addresses at all nothing is selected,
+            // and BuildMessage then refuses.
+            _from.SelectedItem = main.Addresses.FirstOrDefault(a => a.Equals(from, StringComparison.OrdinalIgnoreCase)) ?? main.Addresses.FirstOrDefault();
             _isReply = inReplyTo != null || forward != null || forwardAsAttachment;
             // SignatureBlock reads _isReply, so it has to be set on the line above first.
-            _sigBlock = addSignature ? SignatureBlock(from) : "";
+            _sigBlock = addSignature ? SignatureBlock(_from.SelectedItem as string) : "";
             if (_sigBlock.Length > 0)
                 // On a reply or a forward the signature goes above the quoted text; a new message gets it at the end.
                 body = _isReply ? "\r\n\r\n" + _sigBlock + body : body + "\r\n\r\n" + _sigBlock;
@@ -364,8 +365,9 @@ namespace EmailDesk
             if (parsed == null)
             {
                 // Nothing parsed: give each bare "name@domain" in the line one turn of its own, rather than refusing all of it over one.
+                // A part with no "@" at all isn't an address, and refuses the line.
                 var bare = Regex.Matches(text, @"[^\s<>""',;()]+@[^\s<>""',;()]+\.[^\s<>""',;()]+");
-                if (bare.Count == 0) return false;
+                if (bare.Count == 0 || SemicolonsToCommas(text).Split(',').Any(p => p.Trim().Length > 0 && !p.Contains('@'))) return false;
                 foreach (Match m in bare) into.Add(new MailboxAddress("", m.Value));
                 return true;
             }

@@ -104,7 +104,7 @@ public partial class MainForm : Form
             foreach (var x in m.To.Mailboxes.Concat(m.Cc.Mailboxes))
                 if (!x.Address.Equals(address, StringComparison.OrdinalIgnoreCase) &&
                     !to.Mailboxes.Any(t => t.Address.Equals(x.Address, StringComparison.OrdinalIgnoreCase)) &&
-                    !cc.Any(c => c.Contains(x.Address, StringComparison.OrdinalIgnoreCase)))
+                    !cc.Any(c => c.Equals(x.Address, StringComparison.OrdinalIgnoreCase) || c.EndsWith("<" + x.Address + ">", StringComparison.OrdinalIgnoreCase)))
                     cc.Add(Friendly(x));
         new ComposeForm(this, address, string.Join("; ", to.Mailboxes.Select(Friendly)), string.Join("; ", cc),
             MessageText.WithPrefix("Re:", m.Subject), MessageText.Quote(m), inReplyTo: m, references: true, quick: quick).Show();

@@ -43,4 +43,24 @@ public class ComposeTests
         Assert.Equal("Fw: Plans for Friday", forward.Subject);
         Assert.Contains(original.MessageId, forward.References);
     }
+
+    [Fact]
+    public void ReplyAllAndDraftsKeepEveryoneAndTheirAddress()
+    {
+        using var main = MainWindow(Me, s => s.Addresses.Add("friend@example.test"));
+        // An address that ends another one already in Cc is someone else.
+        var original = Message("outside@example.test", "Team lunch");
+        original.Cc.Add(MailboxAddress.Parse("jimbob@example.test"));
+        original.Cc.Add(MailboxAddress.Parse("bob@example.test"));
+        main.Reply(Me, original, true);
+        Assert.Equal(["jimbob@example.test", "bob@example.test"], Opened().Built.Cc.Mailboxes.Select(m => m.Address));
+
+        // A draft goes out from its own address, whatever the case it was saved in.
+        var draft = Message("FRIEND@example.test", "Draft", to: "outside@example.test");
+        ComposeForm.FromDraft(main, Me, "Drafts", new MailKit.UniqueId(1), draft).Show();
+        Assert.Equal("friend@example.test", Opened().Built.From.Mailboxes.Single().Address);
+
+        // One good address beside an entry with no "@" is refused, not sent without that person.
+        Assert.False(ComposeForm.ParseList("friend@example.test; bob", new InternetAddressList()));
+    }
 }

@@ -245,14 +245,15 @@ public partial class MainForm
     // ---- Meetings ---------------------------------------------------------
 
     /// <summary>
-    /// Saves the appointment; when it's an organizer's and people are invited,
+    /// Saves the appointment; when it's an organizer's and people are or were invited,
     /// tells them: a request for a new meeting, an update for an edited one,
     /// a cancellation for those no longer invited. True when the request went out.
     /// </summary>
     private async Task<bool> SendScheduling(MailAccount? account, Appointment a,
         Appointment? before, IWin32Window? owner = null)
     {
-        if (!a.IAmOrganizer || a.Attendees.Count == 0)
+        // An edit that takes everyone off still goes on, so they hear it is cancelled.
+        if (!a.IAmOrganizer || a.Attendees.Count + (before?.Attendees.Count ?? 0) == 0)
             return false;
 
         // The sequence a change goes out with: attendees' calendars match on it.
@@ -280,7 +281,8 @@ public partial class MainForm
         var removed = before?.Attendees
             .Where(p => !a.Attendees.Any(x => x.Email.Equals(p.Email, StringComparison.OrdinalIgnoreCase)))
             .ToList() ?? [];
-        bool sent = await SendCalendarMailAsync(account, Calendar.BuildRequest(a, account, "REQUEST"), owner);
+        // With nobody left invited there is no request, only the cancellation.
+        bool sent = a.Attendees.Count > 0 && await SendCalendarMailAsync(account, Calendar.BuildRequest(a, account, "REQUEST"), owner);
         // The cancellation goes out whether or not the request was sent, and its result doesn't
         // change what is spoken.
         if (removed.Count > 0)

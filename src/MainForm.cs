@@ -241,7 +241,7 @@ public partial class MainForm : Form
     internal async Task SaveAppointmentAsync(Appointment a, Appointment? before, IWin32Window owner)
     {
         // The appointment is saved below whether or not the scheduling mail went out.
-        if (a.IAmOrganizer && a.Attendees.Count > 0 && await SendScheduling(AccountFor(a.AccountId), a, before, owner))
+        if (a.IAmOrganizer && a.Attendees.Count + (before?.Attendees.Count ?? 0) > 0 && await SendScheduling(AccountFor(a.AccountId), a, before, owner))
         {
             // Done.
         }

@@ -118,6 +118,20 @@ public class CalendarTests
     }
 
     [Fact]
+    public async Task TakingEveryoneOffAMeetingSendsThemTheCancellation()
+    {
+        using var main = TestData.MainWindow(Me.Email, _ => { });
+        var before = Meeting();
+        before.Title = "Taken off " + Guid.NewGuid().ToString("N")[..8];
+        before.Attendees = [new() { Email = "friend@example.test" }];
+        var after = Meeting();
+        (after.Uid, after.Title, after.Attendees) = (before.Uid, before.Title, []);
+        await main.SaveAppointmentAsync(after, before, main);
+        using var friend = new MailService(TestData.Account("friend@example.test"));
+        await TestData.Until(async () => (await friend.UnreadInboxAsync()).Any(l => l.Subject == "Cancelled: " + before.Title));
+    }
+
+    [Fact]
     public void RemindersComeDueByTheirMinutesOnEachRepeatUntilDismissed()
     {
         var now = DateTime.Now;

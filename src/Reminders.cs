@@ -112,14 +112,15 @@ public class WhenDialog : FieldDialog
         }
         // "8:30pm" reads badly to the parser, so put the space back.
         s = Regex.Replace(s, @"(\d)(am|pm)\b", "$1 $2");
-        s = s.Replace(" at ", " ").Trim();
+        // A space in front, so the "at" left at the start once a day word is gone goes too.
+        s = (" " + s).Replace(" at ", " ").Trim();
         // A day with no time means 8 AM. For example, "tomorrow" gives tomorrow at 8:00.
         if (s.Length == 0) return dayGiven ? d.AddHours(8) : null;
         // Read as a full date only with a '/', a '-', or a month-like word before digits.
         // Otherwise "8:30 pm" would parse as today and skip the roll-over below. A date with no
-        // time still gets 8 AM.
+        // time still gets 8 AM; midnight written as "12 am" is a time given.
         if (DateTime.TryParse(s, out var exact) && Regex.IsMatch(s, @"[/\-]|[a-z]{3}\s+\d"))
-            return exact.TimeOfDay == TimeSpan.Zero && !s.Contains(':') ? exact.AddHours(8) : exact;
+            return exact.TimeOfDay == TimeSpan.Zero && !Regex.IsMatch(s, @":|\b[ap]m\b") ? exact.AddHours(8) : exact;
         // The fixed date lets the text parse as a time alone; only its time of day is used.
         if (DateTime.TryParse("1/1/2000 " + s, out var time))
         {

@@ -216,6 +216,9 @@ public static class RuleRunner
                     result.FiledTo.Add(MessageText.FolderName(moveTo));
                     Log.Info($"Rule \"{rule.Name}\" moved {matches.Count} to {moveTo.FullName}");
                 }
+                // Handed back to be moved elsewhere, so no later rule acts on them here.
+                else if (IsElsewhere(rule.MoveTo))
+                    foreach (var u in matches) remaining.Remove(u);
 
                 // Stopped messages stay in remaining but are left out of every later rule's
                 // pending list.

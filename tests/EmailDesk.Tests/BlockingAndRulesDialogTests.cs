@@ -84,9 +84,12 @@ public class BlockingAndRulesDialogTests
             var rules = new List<MailRule>
             {
                 new() { FromContains = "friend@example.test", MoveTo = RuleRunner.Code("me@example.test", filed), Flag = true, ForwardTo = "outside@example.test" },
+                // Handed back to go to Local Folders, so the delete below leaves it to the caller.
+                new() { FromContains = "outside@example.test", MoveTo = "local:Rules " + tag },
+                new() { AllMessages = true, Delete = true },
             };
             var result = await RuleRunner.RunAsync(svc, folder, null, rules);
-            Assert.Equal((1, 1), (result.Moved, result.Forwards.Count));
+            Assert.Equal((1, 1, 0, 1), (result.Moved, result.Forwards.Count, result.Deleted, result.Elsewhere.Count));
             var moved = Assert.Single((await svc.ListAsync(filed, 10)).Messages);
             Assert.True(moved.Flagged);
             Assert.Equal("outside@example.test", Assert.Single((await svc.ListAsync(folder, 10)).Messages).FromAddress);

@@ -120,6 +120,9 @@ public sealed class UpdateDownloadDialog : Form
         // RunAsync closes the dialog.
         cancel.Click += (_, _) => { cancel.Enabled = false; _cts.Cancel(); };
         CancelButton = cancel;
+        // Becoming the CancelButton gives it the Cancel result, which would close the dialog while
+        // the download still runs; it is taken off again so only RunAsync closes it.
+        cancel.DialogResult = DialogResult.None;
         Controls.Add(new FlowLayoutPanel
         {
             AutoSize = true, FlowDirection = FlowDirection.TopDown,

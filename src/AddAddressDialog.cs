@@ -73,13 +73,13 @@ public class AddAddressDialog : FieldDialog
             _type.SelectedIndex = 1;
             // Only the IMAP default moves to POP's 995; a port typed by hand is kept.
             if (_imapPort.Value == 993) _imapPort.Value = 995;
-            new PopDialog(_type, _leave, _removeDays,
+            using var dialog = new PopDialog(_type, _leave, _removeDays,
                     "&The incoming server is:",
                     "This server accepts POP3 connections instead of (or as well as) IMAP. " +
                     "Email Desk copies the mail down and leaves the account alone, which is what POP is for: " +
                     "use it when the server has nothing else, or when it doesn't have your folders and you only 'send and receive' to one place.\r\n\r\n" +
-                    "Choose SMTP Only to set up a server that is only for sending, such as Microsoft 365's smtp.office365.com, where IMAP is the way to read at all.")
-                .ShowDialog(this);
+                    "Choose SMTP Only to set up a server that is only for sending, such as Microsoft 365's smtp.office365.com, where IMAP is the way to read at all.");
+            dialog.ShowDialog(this);
         }
 
         _type.SelectedIndexChanged += (_, _) => SetType();

@@ -57,15 +57,17 @@ public class FoundForm : Form
         {
             // Nothing happens when no line is selected.
             if (list.SelectedIndex < 0) return;
-            var (address, folder, line) = found[list.SelectedIndex];
+            // Kept, so the line marked read below is the one opened even if the highlight moves meanwhile.
+            int i = list.SelectedIndex;
+            var (address, folder, line) = found[i];
             await main.OpenFoundAsync(address, folder, line);
             if (!line.Seen)
             {
                 // The entry is replaced, not changed in place, because "with" makes a new copy
                 // that is marked read.
-                found[list.SelectedIndex] = (address, folder, line with { Seen = true });   // keep the list's flags in step
+                found[i] = (address, folder, line with { Seen = true });   // keep the list's flags in step
                 // Taking off the "Unread. " prefix keeps the shown line in step with the flag.
-                list.Items[list.SelectedIndex] = ((string)list.Items[list.SelectedIndex]).Replace("Unread. ", "");
+                list.Items[i] = ((string)list.Items[i]).Replace("Unread. ", "");
             }
         }
         // SuppressKeyPress stops Enter from also going on to the list's own key handling.

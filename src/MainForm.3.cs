@@ -381,7 +381,11 @@ public partial class MainForm : Form
     {
         using OptionsDialog dlg = new(_settings);
         if (dlg.ShowDialog(this) != DialogResult.OK)
+        {
+            // Testing the voice sets it at once, so a cancel puts the saved voice back.
+            ApplySpeech();
             return;
+        }
         _settings.Save();
         Sounds.On = _settings.SoundsOn;
         Sounds.Volume = _settings.Volume;

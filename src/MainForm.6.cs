@@ -238,7 +238,8 @@ public partial class MainForm : Form
             Directory.CreateDirectory(dir);
             string name = string.Concat((string.IsNullOrWhiteSpace(message.Subject) ? "message" : message.Subject)
                 .Split(Path.GetInvalidFileNameChars())) + ".eml";
-            string file = Path.Combine(dir, name);
+            // Trimmed to 80 characters before ".eml", as saving a message trims its name.
+            string file = Path.Combine(dir, name.Length > 84 ? name[..80] + ".eml" : name);
             await message.WriteToAsync(file);
             var compose = new ComposeForm(this, address, "", "", MessageText.WithPrefix("Fw:", message.Subject), "",
                 forwardAsAttachment: true);
@@ -459,6 +460,9 @@ public partial class MainForm : Form
         var item = OutboxItems().FirstOrDefault(i => i.Id == id);
         // An id that isn't found yields a default tuple, whose Message is null.
         if (item.Message is null) return;
+        // The due run's guard, so the same message isn't sent by both at once.
+        if (_sendingDue) { Problem("It wasn't sent: the Outbox is being sent right now. Try again in a moment."); return; }
+        _sendingDue = true;
         try
         {
             await ServiceFor(item.Item.From).SendAsync(item.Message, default, true);
@@ -467,6 +471,7 @@ public partial class MainForm : Form
             Announce("Sent.");
         }
         catch (Exception ex) { Log.Error(ex, "SendOneAsync"); Problem("It wasn't sent: " + Friendly(ex)); }
+        finally { _sendingDue = false; }
     }
 
     // ----- Quick replies ---------------------------------------------------

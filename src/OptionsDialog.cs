@@ -114,7 +114,8 @@ public class OptionsDialog : FieldDialog
         Button test = AddRow(new Button { Text = "Test the Windows voice", AutoSize = true });
         test.Click += (_, _) =>
         {
-            // These are set at once on ScreenReader, so the test uses the choices as they stand.
+            // These are set at once on ScreenReader, so the test uses the choices as they stand;
+            // a cancel puts the saved ones back.
             ScreenReader.VoiceRate = (int)voiceRate.Value;
             ScreenReader.VoiceVolume = (int)voiceVolume.Value;
             // Entry 0 is the default voice, passed as an empty name. Saving uses the same rule.

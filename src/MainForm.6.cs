@@ -238,8 +238,9 @@ public partial class MainForm : Form
             Directory.CreateDirectory(dir);
             string name = string.Concat((string.IsNullOrWhiteSpace(message.Subject) ? "message" : message.Subject)
                 .Split(Path.GetInvalidFileNameChars())) + ".eml";
-            // Trimmed to 80 characters before ".eml", as saving a message trims its name.
-            string file = Path.Combine(dir, name.Length > 84 ? name[..80] + ".eml" : name);
+            // Trimmed to 80 characters before ".eml", as saving a message trims its name, without
+            // cutting a character made of two halves.
+            string file = Path.Combine(dir, name.Length > 84 ? name[..(char.IsHighSurrogate(name[79]) ? 79 : 80)] + ".eml" : name);
             await message.WriteToAsync(file);
             var compose = new ComposeForm(this, address, "", "", MessageText.WithPrefix("Fw:", message.Subject), "",
                 forwardAsAttachment: true);

@@ -62,9 +62,10 @@ public class AddAddressDialog : FieldDialog
                 "Open the POP settings for this server: which mailbox protocol it uses and which port, and what to do with mail after it is downloaded."
         };
         box.Controls.Add(where);
-        // Enter or Space on the focused link opens POP Settings, as a click does, instead of pressing Next.
+        // Enter or Space on the focused link opens POP Settings, as a click does, instead of pressing Next:
+        // Enter, kept from the dialog, reaches the link, which raises LinkClicked for it.
         where.PreviewKeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) e.IsInputKey = true; };
-        where.KeyDown += (_, e) => { if (e.KeyCode is Keys.Enter or Keys.Space) { e.SuppressKeyPress = true; OpenPop(); } };
+        where.KeyDown += (_, e) => { if (e.KeyCode == Keys.Space) { e.SuppressKeyPress = true; OpenPop(); } };
         where.LinkClicked += (_, _) => OpenPop();
         void OpenPop()
         {

@@ -115,7 +115,7 @@ public partial class MainForm
                         await FinishRulesAsync(address, result);
                         // When rules moved or deleted anything, the list is read again so those
                         // messages aren't announced from the Inbox.
-                        if (result.Moved + result.Deleted + result.Elsewhere.Count(x => x.Item3) > 0)
+                        if (result.Moved + result.Deleted + result.Elsewhere.Count(x => x.Move) > 0)
                             unread = await ServiceFor(address).UnreadInboxAsync();
                     }
                     catch (Exception ex) { Log.Error(ex, "rules " + address); }

@@ -239,7 +239,7 @@ public partial class MainForm : Form
                 var r = await RuleRunner.RunAsync(ServiceFor(address), code, _lines.Select(x => x.Uid).ToList(), new List<MailRule> { dlg.Rule });
                 await FinishRulesAsync(address, r, code);
                 await LoadMessagesAsync();
-                Announce($"Rule made. {r.Moved + r.Elsewhere.Count(x => x.Item3)} messages from {sel.From} were filed now; new ones will be too.");
+                Announce($"Rule made. {r.Moved + r.Elsewhere.Count(x => x.Move)} messages from {sel.From} were filed now; new ones will be too.");
                 return;
             }
             catch (Exception ex) { Log.Error(ex, "RuleFromMessageAsync"); }

@@ -13,10 +13,10 @@ public sealed class RuleResult
     /// </summary>
     public int Moved, Copied, Deleted;
     public List<string> FiledTo = new();
-    public List<(MimeMessage Msg, string Actors)>        Forwards  = new();
+    public List<(MimeMessage Msg, string To)>        Forwards  = new();
     // Has to leave the server from whichever account owns the IMAP connection, so these come
     // back as queued work rather than being sent in place.
-    public List<(MimeMessage Msg, string Address, bool If365, UniqueId Uid)> Elsewhere = new();
+    public List<(MimeMessage Msg, string Target, bool Move, UniqueId Uid)> Elsewhere = new();
     // Conversations to watch or ignore, and the Message-IDs of mail in Local Folders whose copy on
     // its POP3 server goes at the next download; the caller keeps them in the settings.
     public List<(string Key, bool Ignore)> Conversations = new();

@@ -259,7 +259,7 @@ public sealed class LocalStore
     /// <summary>Searches everything stored. Subject and sender first; bodies too when that finds nothing.</summary>
     public List<(string Folder, MessageLine Line)> Search(string text, IList<string> folders)
     {
-        var hits = new List<(string, MessageLine)>();
+        var hits = new List<(string Folder, MessageLine Line)>();
         foreach (var folder in folders)
         {
             var flags = ReadFlags(folder);
@@ -274,7 +274,7 @@ public sealed class LocalStore
             }
         }
         // The newest 300 hits across all folders are kept.
-        return hits.OrderByDescending(x => x.Item2.Date).Take(300).ToList();
+        return hits.OrderByDescending(x => x.Line.Date).Take(300).ToList();
     }
 
     public int MarkAllRead(string folder)

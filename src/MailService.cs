@@ -232,7 +232,7 @@ public sealed class MailService : IDisposable
 
         return RunAsync(async imap =>
         {
-            var all = new List<(string, MessageLine)>();
+            var all = new List<(string Folder, MessageLine Msg)>();
             var query = SearchQuery.SubjectContains(text).Or(SearchQuery.FromContains(text)).Or(SearchQuery.BodyContains(text));
             foreach (string name in folders)
             {
@@ -268,7 +268,7 @@ public sealed class MailService : IDisposable
                     Log.Error(e, $"searching {name}");
                 }
             }
-            return all.OrderByDescending(f => f.Item2.Date).Take(300).ToList();
+            return all.OrderByDescending(f => f.Msg.Date).Take(300).ToList();
         }, cancel);
     }
 

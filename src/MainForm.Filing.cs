@@ -138,10 +138,10 @@ public partial class MainForm : Form
             // A pending send takes priority over the undo list. Its timer is stopped and disposed
             // so it can't fire after the message is back.
             _pendingSend = null;
-            pending.Item4.Stop();
-            pending.Item4.Dispose();
+            pending.timer.Stop();
+            pending.timer.Dispose();
             Sounds.Play(Sound.Restored);
-            pending.Item1.BringBack();
+            pending.form.BringBack();
             return;
         }
         if (_undo.Count == 0)
@@ -156,17 +156,17 @@ public partial class MainForm : Form
         try
         {
             // The messages move from where the delete put them back to their original folder.
-            await ServiceFor(undo.Item1).MoveManyAsync(undo.Item2, undo.Item3, undo.Item4, default);
+            await ServiceFor(undo.address).MoveManyAsync(undo.folder, undo.uids, undo.undoFolder, default);
             Sounds.Play(Sound.Restored);
-            UniqueId? select = undo.Item6.Length > 0
-                ? await ServiceFor(undo.Item1).FindByIdAsync(undo.Item4, undo.Item6, default)
+            UniqueId? select = undo.messageId.Length > 0
+                ? await ServiceFor(undo.address).FindByIdAsync(undo.undoFolder, undo.messageId, default)
                 : null;
             // The list is reloaded only if the original folder is still on screen.
-            if (CurrentAddress == undo.Item1 && CurrentFolder == undo.Item4)
+            if (CurrentAddress == undo.address && CurrentFolder == undo.undoFolder)
             {
                 await LoadMessagesAsync(select, false);
             }
-            Announce("Put back " + undo.Item5.Replace("the selected", "the") + "." + (_undo.Count > 0 ? $" Ctrl+Z again puts back {_undo.Count} more." : ""));
+            Announce("Put back " + undo.label.Replace("the selected", "the") + "." + (_undo.Count > 0 ? $" Ctrl+Z again puts back {_undo.Count} more." : ""));
         }
         catch (Exception ex)
         {
@@ -222,11 +222,11 @@ public partial class MainForm : Form
                     // The target must parse and belong to a configured address. Otherwise the
                     // message is left alone.
                     if (RuleRunner.ParseCode(target) is not { } code
-                        || !_settings.Addresses.Contains(code.Item1, StringComparer.OrdinalIgnoreCase))
+                        || !_settings.Addresses.Contains(code.Account, StringComparer.OrdinalIgnoreCase))
                     {
                         continue;
                     }
-                    await ServiceFor(code.Item1).AppendAsync(code.Item2, message, false, default);
+                    await ServiceFor(code.Account).AppendAsync(code.Folder, message, false, default);
                 }
                 // The delete comes after the copy. If the copy throws, the message stays in its
                 // folder.

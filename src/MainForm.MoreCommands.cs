@@ -188,7 +188,7 @@ public partial class MainForm : Form
             int n = await ServiceFor(address).EmptyFolderAsync(trash);
             // The messages are gone for good, so undo entries pointing into this folder could no
             // longer be carried out.
-            _undo.RemoveAll(u => u.who == address && u.folder == trash);
+            _undo.RemoveAll(u => u.address == address && u.folder == trash);
             Sounds.Play(Sound.Deleted);
             if (CurrentFolder == trash) await LoadMessagesAsync();
             Announce(n == 0 ? "Deleted Items was already empty."
@@ -258,7 +258,7 @@ public partial class MainForm : Form
     {
         // The lambdas below resume on the window's thread after their awaits, so additions to this
         // plain list don't happen at the same moment.
-        List<(string, MessageLine)> found = [];
+        List<(string Address, MessageLine Line)> found = [];
         UseWaitCursor = true;
         Announce("Gathering every Inbox...");
         // POP3 addresses are skipped here; their mail is counted once, under Local Folders.
@@ -283,10 +283,10 @@ public partial class MainForm : Form
             return;
         }
         // The dates from all addresses are merged into one newest-first order.
-        var sorted = found.OrderByDescending(x => x.Item2.Date).ToList();
+        var sorted = found.OrderByDescending(x => x.Line.Date).ToList();
         _status.Text = $"All Inboxes: {sorted.Count} messages, "
-            + $"{sorted.Count(x => !x.Item2.Seen)} unread.";
-        new FoundForm(this, sorted.Select(x => (x.Item1, "INBOX", x.Item2)).ToList(),
+            + $"{sorted.Count(x => !x.Line.Seen)} unread.";
+        new FoundForm(this, sorted.Select(x => (x.Address, "INBOX", x.Line)).ToList(),
             "All Inboxes", null).Show(this);
     }
 
@@ -391,7 +391,7 @@ public partial class MainForm : Form
 
     public static List<(string Id, OutboxItem Item, MimeMessage Message)> OutboxItems()
     {
-        var result = new List<(string, OutboxItem, MimeMessage)>();
+        var result = new List<(string Id, OutboxItem Item, MimeMessage Message)>();
         if (!Directory.Exists(OutboxDir)) return result;
         foreach (string file in Directory.GetFiles(OutboxDir, "*.json"))
         {
@@ -406,7 +406,7 @@ public partial class MainForm : Form
             }
             catch (Exception ex) { Log.Error(ex, "outbox " + file); }
         }
-        return result.OrderBy(x => x.Item2.When).ToList();
+        return result.OrderBy(x => x.Item.When).ToList();
     }
 
     public static void RemoveFromOutbox(string id)

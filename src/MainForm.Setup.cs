@@ -27,7 +27,7 @@ public partial class MainForm : Form {
     private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer();
     List<MessageLine> _lines = new();
     List<FolderInfo> _folders = new();
-    readonly List<(string who, string folder, IList<UniqueId> uids, string undoFolder, string label, string? subject)> _undo = new(); // next to undo: what moved and where it went
+    readonly List<(string address, string folder, IList<UniqueId> uids, string undoFolder, string label, string? messageId)> _undo = new(); // next to undo: what moved and where it went
     /// <summary>
     /// 21,600,000 ms is 6 hours between update checks.
     /// </summary>

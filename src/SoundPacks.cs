@@ -31,7 +31,7 @@ public static class SoundPacks
     /// user's own, alphabetically within each.</summary>
     public static List<(string Name, string Folder)> All()
     {
-        var packs = new List<(string, string)>();
+        var packs = new List<(string Name, string Folder)>();
         // Built-in packs are listed first, so when the user's folder has a pack of the same name
         // (ignoring case), the built-in folder is kept.
         foreach (var home in new[] { BuiltInDir, UserDir })
@@ -41,7 +41,7 @@ public static class SoundPacks
             {
                 // Folders with no wav at all are not packs and are never listed.
                 if (Directory.GetFiles(folder, "*.wav").Length == 0) continue;
-                if (!packs.Any(x => x.Item1.Equals(Path.GetFileName(folder), StringComparison.OrdinalIgnoreCase)))
+                if (!packs.Any(x => x.Name.Equals(Path.GetFileName(folder), StringComparison.OrdinalIgnoreCase)))
                     packs.Add((Path.GetFileName(folder), folder));
             }
         }

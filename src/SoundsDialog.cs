@@ -7,7 +7,7 @@ using System.Windows.Forms;
 public class SoundsDialog : FieldDialog
 {
     /// <summary>"" = the Email Desk sounds, otherwise the pack's name.</summary>
-    public string Pack => (_pack.SelectedIndex > 0 ? _packs[_pack.SelectedIndex - 1].Item1 : "");
+    public string Pack => (_pack.SelectedIndex > 0 ? _packs[_pack.SelectedIndex - 1].Name : "");
     private readonly ComboBox _pack = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly ListBox _events = new() { Height = 150 };
     private List<(string Name, string Folder)> _packs = new();

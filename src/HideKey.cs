@@ -9,7 +9,7 @@ namespace EmailDesk;
 public static class HideKey
 {
     /// <summary>The id MainForm.WndProc looks for in WM_HOTKEY.</summary>
-    const int Id = 21576;
+    internal const int Id = 21576;
     const uint Alt = 1, Control = 2, Shift = 4, NoRepeat = 0x4000;
 
     [DllImport("user32.dll")] static extern bool RegisterHotKey(IntPtr hWnd, int id, uint modifiers, uint key);

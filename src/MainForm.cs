@@ -104,7 +104,7 @@ public partial class MainForm : Form
         // message goes on to the base handler. It hides only when the window is showing, not
         // minimized and in front. Pressed from another program, even with Email Desk visible
         // behind it, it brings the window forward instead of hiding it.
-        if (m.Msg == 0x0312 && (int)m.WParam == 21576)
+        if (m.Msg == 0x0312 && (int)m.WParam == HideKey.Id)
         {
             if (Visible && WindowState != FormWindowState.Minimized && ScreenReader.AppInFront())
                 HideToTray();

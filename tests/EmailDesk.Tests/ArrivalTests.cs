@@ -189,9 +189,9 @@ public class ArrivalTests
         using var form = new Unstarted();
         void Press(int id) => typeof(MainForm).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(form, [System.Windows.Forms.Message.Create(form.Handle, 0x0312, (IntPtr)id, IntPtr.Zero)]);
-        Press(21575);
+        Press(HideKey.Id - 1);
         Assert.False(form.Visible);
-        Press(21576);
+        Press(HideKey.Id);
         Assert.True(form.Visible);
     }
 

@@ -160,13 +160,13 @@ public class AddAddressDialog : FieldDialog
                 Account = account;
                 DialogResult = DialogResult.OK;
             }
-            catch (Exception crash)
+            catch (Exception failure)
             {
                 Sounds.Play(Sound.Problem);
                 // Only a refused sign-in points at the password; any other error, such as a wrong
                 // host or port, is shown with its own message on the incoming server.
-                bool login = crash is MailKit.Security.AuthenticationException;
-                Fail(login ? _password : _imap, login ? "The mail server didn't accept that address and password. For Gmail and iCloud, use an app password." : crash.Message);
+                bool login = failure is MailKit.Security.AuthenticationException;
+                Fail(login ? _password : _imap, login ? "The mail server didn't accept that address and password. For Gmail and iCloud, use an app password." : failure.Message);
             }
             finally
             {

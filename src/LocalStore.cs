@@ -100,13 +100,13 @@ public sealed class LocalStore
                 // A missing or unparsable Date header falls back to the file's local creation
                 // time.
                 if (!MimeKit.Utils.DateUtils.TryParse(headers[MimeKit.HeaderId.Date] ?? "", out var date)) date = File.GetCreationTime(path);
-                var refs = (headers[MimeKit.HeaderId.MessageId] ?? "");
+                var messageId = headers[MimeKit.HeaderId.MessageId] ?? "";
                 var contentType = headers[MimeKit.HeaderId.ContentType] ?? "";
                 line = new MessageLine(
                     new MailKit.UniqueId(IdOf(file)),
                     from?.Name is { Length: > 0 } n ? n : from?.Address ?? "(unknown sender)", from?.Address ?? "",
                     string.IsNullOrWhiteSpace(headers[MimeKit.HeaderId.Subject]) ? "(no subject)" : headers[MimeKit.HeaderId.Subject]!.Trim(),
-                    date, true, false, contentType.Contains("multipart/mixed", StringComparison.OrdinalIgnoreCase), refs.Trim('<', '>', ' '), (ulong)new FileInfo(path).Length);
+                    date, true, false, contentType.Contains("multipart/mixed", StringComparison.OrdinalIgnoreCase), messageId.Trim('<', '>', ' '), (ulong)new FileInfo(path).Length);
                 _cache[path] = (stamp, line);
             }
         return line with { Seen = flags.HasFlag(MailKit.MessageFlags.Seen), Answered = flags.HasFlag(MailKit.MessageFlags.Answered), Flagged = flags.HasFlag(MailKit.MessageFlags.Flagged) };
@@ -266,11 +266,11 @@ public sealed class LocalStore
             foreach (var file in Files(folder))
             {
                 var line = LineOf(folder, file, flags.Flags.GetValueOrDefault(file, MailKit.MessageFlags.Seen));
-                var in_head = line.Subject.Contains(text, StringComparison.CurrentCultureIgnoreCase) || line.From.Contains(text, StringComparison.CurrentCultureIgnoreCase) || line.FromAddress.Contains(text, StringComparison.CurrentCultureIgnoreCase);
+                var found = line.Subject.Contains(text, StringComparison.CurrentCultureIgnoreCase) || line.From.Contains(text, StringComparison.CurrentCultureIgnoreCase) || line.FromAddress.Contains(text, StringComparison.CurrentCultureIgnoreCase);
                 // The body is parsed only when the headers don't match, because loading a full
                 // message is much slower. A message that fails to parse counts as no hit.
-                if (!in_head) try { in_head = MessageText.Body(MimeKit.MimeMessage.Load(Path.Combine(Dir(folder), file))).Contains(text, StringComparison.CurrentCultureIgnoreCase); } catch (Exception) { }
-                if (in_head) hits.Add((folder, line));
+                if (!found) try { found = MessageText.Body(MimeKit.MimeMessage.Load(Path.Combine(Dir(folder), file))).Contains(text, StringComparison.CurrentCultureIgnoreCase); } catch (Exception) { }
+                if (found) hits.Add((folder, line));
             }
         }
         // The newest 300 hits across all folders are kept.

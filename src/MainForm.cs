@@ -372,8 +372,8 @@ public partial class MainForm : Form
             // Dismissed carries over only when the start is unchanged, so a meeting moved to a new
             // time reminds again.
             if (existing != null && existing.Start == appt.Start) appt.Dismissed = existing.Dismissed;
-            var mine2 = appt.Attendees.FirstOrDefault(p => p.Email.Equals(myEmail, StringComparison.OrdinalIgnoreCase));
-            if (mine2 != null) mine2.Status = partstat;
+            var myAttendee = appt.Attendees.FirstOrDefault(p => p.Email.Equals(myEmail, StringComparison.OrdinalIgnoreCase));
+            if (myAttendee != null) myAttendee.Status = partstat;
             Calendar.Save(appt);
         }
         var organiser = appt.OrganizerName.Length > 0 ? appt.OrganizerName : appt.OrganizerEmail;

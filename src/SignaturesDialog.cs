@@ -35,8 +35,8 @@ public class SignaturesDialog : FieldDialog
         // is its own or the same one as everywhere else.
         var current = "";
         // Item 0 is the shared entry, so item n is s.Addresses[n - 1].
-        string Shown_() => which.SelectedIndex <= 0 ? "" : s.Addresses[which.SelectedIndex - 1];
-        void Save_()
+        string ChosenEntry() => which.SelectedIndex <= 0 ? "" : s.Addresses[which.SelectedIndex - 1];
+        void SaveEntry()
         {
             if (current == "") texts[""] = box.Text;
             else
@@ -47,7 +47,7 @@ public class SignaturesDialog : FieldDialog
         }
         void Show()
         {
-            current = Shown_();
+            current = ChosenEntry();
             useOwn.Visible = current != "";
             if (current == "")
             {
@@ -65,7 +65,7 @@ public class SignaturesDialog : FieldDialog
         which.SelectedIndex = 0; Show();
         // Saving first files the typed text under the entry being left, before current moves to
         // the new one.
-        which.SelectedIndexChanged += (_, _) => { Save_(); Show(); };
+        which.SelectedIndexChanged += (_, _) => { SaveEntry(); Show(); };
         useOwn.CheckedChanged += (_, _) =>
         {
             box.Enabled = useOwn.Checked;
@@ -79,7 +79,7 @@ public class SignaturesDialog : FieldDialog
             if (DialogResult != DialogResult.OK) return;
             // The entry on screen is only saved when switching, so it is saved once more here.
             // Cancel changes nothing.
-            Save_();
+            SaveEntry();
             // For example, "Regards\r\n\r\n" is stored as "Regards".
             s.Signature = (texts[""] ?? "").TrimEnd();
             foreach (string a in s.Addresses)

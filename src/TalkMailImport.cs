@@ -311,8 +311,8 @@ public static class TalkMailImport
                 if (File.Exists(talkCal) && !File.Exists(desk))
                 {
                     var ids = new Dictionary<string, string>();
-                    if (root.TryGetProperty("Accounts", out var accs2) && accs2.ValueKind == JsonValueKind.Array)
-                        foreach (var a in accs2.EnumerateArray())
+                    if (root.TryGetProperty("Accounts", out var calendarAccounts) && calendarAccounts.ValueKind == JsonValueKind.Array)
+                        foreach (var a in calendarAccounts.EnumerateArray())
                             if (a.TryGetProperty("Id", out var i) && a.TryGetProperty("Email", out var e))
                                 ids[i.GetString() ?? ""] = (e.GetString() ?? "").ToLowerInvariant();
 

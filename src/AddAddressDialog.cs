@@ -106,7 +106,7 @@ public class AddAddressDialog : FieldDialog
         _type.SelectedIndex = existing?.Pop3 == true ? 1 : 0;
 
         VerticalMargins(401);
-        var ok = (Button)AddButtons("&Next", true);
+        var ok = AddButtons("&Next", true);
         ok.Click += async (_, _) =>
         {
             // Run again so an address confirmed without leaving its box still gets servers; it

@@ -352,8 +352,7 @@ public partial class MainForm : Form
         if (CurrentAddress is not string address)
             return;
         string? keep = CurrentFolder;
-        var folders = await ServiceFor(address).FoldersAsync();
-        _folders = folders;
+        _folders = await ServiceFor(address).FoldersAsync();
         _loading = true;
         _folder.Items.Clear();
         foreach (FolderInfo f in _folders)

@@ -87,8 +87,7 @@ public partial class MainForm : Form
             {
                 try
                 {
-                    MimeMessage message = await ServiceFor(address).GetAsync(folder, line.Uid, false, default);
-                    messageId = message.MessageId ?? "";
+                    messageId = (await ServiceFor(address).GetAsync(folder, line.Uid, false, default)).MessageId ?? "";
                 }
                 catch (Exception)
                 {

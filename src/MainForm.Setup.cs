@@ -191,8 +191,7 @@ public partial class MainForm : Form {
             Menu("&Message",
             Item("&New Message", Keys.Control | Keys.N, () => Ui(() => {
                 // With no current address, the message is composed with an empty address.
-                var composed = new ComposeForm(this, CurrentAddress ?? "");
-                composed.Show();
+                new ComposeForm(this, CurrentAddress ?? "").Show();
             })),
             Item("&Open", Keys.None, OpenAsync),
             Item("&Reply", Keys.Control | Keys.R, () => WithMessageAsync(m => Reply(CurrentAddress, m, false))),

@@ -327,9 +327,8 @@ public partial class MainForm : Form
         if (CurrentAddress is not { } address || CurrentFolder is not { } folder || Selected is not { } line) return;
         try
         {
-            var email = address;
             var m = await ServiceFor(address).GetAsync(folder, line.Uid);
-            await AnswerMeetingAsync(email, m, partstat);
+            await AnswerMeetingAsync(address, m, partstat);
         }
         catch (Exception e) { Log.Error(e, "AnswerSelectedMeetingAsync"); Problem(Friendly(e)); }
     }
@@ -347,7 +346,7 @@ public partial class MainForm : Form
         { ScreenReader.Speak(this, "This message isn't a meeting request.", true); return; }
         var appt = invite.Item;
         var mine = appt.Attendees.FirstOrDefault(p => _settings.Addresses.Contains(p.Email, StringComparer.OrdinalIgnoreCase));
-        var acc = AccountFor(mine?.Email ?? SendingAddress(address, m))!;
+        var acc = AccountFor(mine?.Email ?? SendingAddress(address, m));
         if (acc == null) { MessageBox.Show(this, "Add an email address first: answers are sent by email.", "Email Desk"); return; }
         var myEmail = mine?.Email ?? acc.Email;
         bool told = true;

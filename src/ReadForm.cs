@@ -216,10 +216,9 @@ public class ReadForm : Form
 			// A lone Ctrl, Shift or Alt press passes straight through, so only a full chord
 			// reaches RunWebKey.
 			if (key is Keys.ControlKey or Keys.ShiftKey or Keys.Menu) return false;
-			var data = key | ModifierKeys;
 			// True swallows the key before the page sees it; an exception lets the key through
 			// rather than leaving it lost in the message loop.
-			try { return f.RunWebKey(data); }
+			try { return f.RunWebKey(key | ModifierKeys); }
 			catch (Exception ex) { Log.Error(ex, "PreFilterMessage"); return false; }
 		}
 	}

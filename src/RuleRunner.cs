@@ -47,7 +47,7 @@ public static class RuleRunner
                 {
                     // A message that can't be read or judged is logged and skipped for this rule
                     // only. Later rules still try it.
-                    var m = store.Get("Inbox", u, false)!;
+                    var m = store.Get("Inbox", u, false);
                     using var ms = new MemoryStream();
                     // The size test uses the length of the whole serialized message.
                     m.WriteTo(ms);
@@ -63,7 +63,7 @@ public static class RuleRunner
             if (r.Flag) store.SetFlags("Inbox", hits, MessageFlags.Flagged, true);
             foreach (var u in hits)
             {
-                var m = store.Get("Inbox", u, false)!;
+                var m = store.Get("Inbox", u, false);
                 if (r.Watch || r.Ignore) result.Conversations.Add((MessageText.ConversationKey(m.Subject), r.Ignore));
                 if (r.DeleteFromServer && m.MessageId is { } id) result.FromServer.Add(id);
                 if (r.ForwardTo.Length > 0) result.Forwards.Add((m, r.ForwardTo));
